@@ -1,0 +1,14 @@
+namespace Milarel.Common.Network
+{
+    /// <summary>
+    /// Host names used when building server and content pack addresses.
+    /// </summary>
+    public class NetworkConstants
+    {
+        // アプリケーションサーバのホスト
+        public static readonly string ApplicationServerHost = string.Empty;
+
+        // AssetBundle サーバのホスト
+        public static readonly string AssetBundleHost = string.Empty;
+    }
+}

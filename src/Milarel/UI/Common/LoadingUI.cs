@@ -1,0 +1,12 @@
+using RenmeTra.Enums;
+using RenmeTra.UI;
+
+namespace Milarel.UI.Common
+{
+	/// <summary>
+	/// Loading indicator whose behaviour comes entirely from AnimatorUiBase.
+	/// </summary>
+	public class LoadingUI : AnimatorUiBase
+	{
+	}
+}

@@ -1,0 +1,20 @@
+using UnityEngine;
+using RenmeTra.UI;
+
+namespace Milarel.UI.StopwatchScene
+{
+	/// <summary>
+	/// Result banner; all behaviour comes from AnimatorUiBase.
+	/// </summary>
+	public class GoodUi : AnimatorUiBase
+	{
+		protected override void OnAwakeUI()
+		{
+		}
+
+		override protected void OnDestroyUI()
+		{
+			base.OnDestroyUI();
+		}
+	}
+}
