@@ -1,4 +1,3 @@
-using Debugger = RenmeTra.Util.Debugger;
 using RenmeTra.ResourceLoader.Storage;
 using UnityEngine;
 

@@ -51,7 +51,7 @@ namespace RenmeTra.ObjectCache
 		{
 			if (acceptedCacheContainer != null)
 			{
-				Destroy(acceptedCacheContainer.gameObject);
+				GameObject.Destroy(acceptedCacheContainer.gameObject);
 			}
 
 			var cacheContainer = new GameObject("cacheContainer");
@@ -132,7 +132,7 @@ namespace RenmeTra.ObjectCache
 
 			if (!isSuccessCache)
 			{
-				Destroy(instanceObject.gameObject);
+				GameObject.Destroy(instanceObject.gameObject);
 			}
 		}
 

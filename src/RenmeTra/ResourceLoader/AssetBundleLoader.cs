@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using RenmeTra.ResourceLoader.Storage;
 using RenmeTra.ResourceLoader.Resource;
-using RenmeTra.ResourceLoader.RenmeTra.ResourceLoader;
 using System.Linq;
 
 namespace RenmeTra.ResourceLoader

@@ -1,5 +1,3 @@
-using Debugger = RenmeTra.Util.Debugger;
-using RenmeTra.Util.Json;
 using UnityEngine;
 
 namespace Milarel.LocalSaveData.Data

@@ -1,8 +1,6 @@
-using Debugger = RenmeTra.Util.Debugger;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using RenmeTra.Util.Json;
 using UnityEngine;
 
 namespace Milarel.LocalSaveData.Data

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Milarel.LocalMasterData;
-using Milarel.Scene.Common.Event;
 using Milarel.UI.HelpScene;
 using RenmeTra.UI;
 using UnityEngine;

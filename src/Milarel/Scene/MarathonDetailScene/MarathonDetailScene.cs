@@ -13,7 +13,7 @@ using Milarel.UI.StopwatchScene;
 using Milarel.Scene.RunScene;
 using Milarel.Scene.TitleScene;
 using Milarel.LocalMasterData;
-using Milarel.LocalSaveData.Data.UserScore;
+using static Milarel.LocalSaveData.Data.UserScore;
 
 
 namespace Milarel.Scene.MarathonDetailScene

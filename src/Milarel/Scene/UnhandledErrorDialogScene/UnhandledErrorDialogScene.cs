@@ -1,6 +1,5 @@
 using Milarel.Common;
 using Milarel.UI.Common.Dialog;
-using RenmeTra.Enums;
 using RenmeTra.Exceptions;
 using RenmeTra.SceneFsm;
 using RenmeTra.UI;
@@ -116,7 +115,7 @@ namespace Milarel.Scene.UnhandledErrorDialogScene
 					// message line empty.
 					string dialogMessage = $"エラーが発生した為、再起動を行います\n\nErrorCode : {((!(acceptedException is MilarelException)) ? "-" : ((MilarelException)acceptedException).ErrorCode.ToString())}\n\n{((acceptedException != null) ? acceptedException.Message : string.Empty)}";
 					scene.messageDialogUi = scene.MilarelGameFacilitator.CreateMessageDialogUI("Error", dialogMessage, true);
-					scene.AddUI(scene.messageDialogUi, UICanvas.Layers.ForegroundLayer, visible: true);
+					scene.AddUI(scene.messageDialogUi, UICanvas.Layers.ForegroundLayer, destroyWithScene: true);
 				}
 			}
 		}

@@ -1,4 +1,3 @@
-using RenmeTra.Enums;
 using RenmeTra.UI;
 
 namespace Milarel.UI.Common

@@ -1,9 +1,9 @@
 using System;
 using System.Globalization;
 using Milarel.Components.Common.Graphic.ImageNumber;
-using Milarel.LocalMasterData.RunStageTable;
-using Milarel.Run.Components.Run.Player;
-using Milarel.Run.Components.Run.Stage;
+using static Milarel.LocalMasterData.RunStageTable;
+using Run.Components.Run.Player;
+using Run.Components.Run.Stage;
 using UnityEngine;
 using RenmeTra.UI;
 using UnityEngine.EventSystems;
@@ -119,13 +119,13 @@ namespace Milarel.UI.StageSelectScene
 			}
 		}
 
-		public void AcceptDatas(LocalMasterData.RunStageTable.Data stageMasterData, LocalSaveData.Data.UserScore.ScoresData scoreData, Common.MilarelGameFacilitator.PlayModeSettings.PlayModes playMode)
+		public void AcceptDatas(LocalMasterData.RunStageTable.Data stageMasterData, LocalSaveData.Data.UserScore.ScoresData scoreData, Milarel.Common.MilarelGameFacilitator.PlayModeSettings.PlayModes playMode)
 		{
 			courseImageNumber.text = stageMasterData.CourseName;
 
 			const float bestTimeMax = 9999.99f;
 			const int deadCountMax = 9999;
-			if (playMode == Common.MilarelGameFacilitator.PlayModeSettings.PlayModes.Trial)
+			if (playMode == Milarel.Common.MilarelGameFacilitator.PlayModeSettings.PlayModes.Trial)
 			{
 				// A zero best time means no record yet, which is shown as "-".
 				if (Math.Abs(scoreData.BestTimeInTrial) < float.Epsilon)
@@ -143,7 +143,7 @@ namespace Milarel.UI.StageSelectScene
 				deadCountIMageNumber.text = scoreData.DeadCountInTrial > deadCountMax ? ":" + deadCountMax : ":" + scoreData.DeadCountInTrial;
 				clearedImage.gameObject.SetActive(scoreData.ClearedInTrial);
 			}
-			else if (playMode == Common.MilarelGameFacilitator.PlayModeSettings.PlayModes.Training)
+			else if (playMode == Milarel.Common.MilarelGameFacilitator.PlayModeSettings.PlayModes.Training)
 			{
 				if (Math.Abs(scoreData.BestTimeInTraining) < float.Epsilon)
 				{

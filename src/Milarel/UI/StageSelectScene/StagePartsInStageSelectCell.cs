@@ -1,5 +1,5 @@
 using System;
-using Milarel.Common.MilarelGameFacilitator;
+using static Milarel.Common.MilarelGameFacilitator;
 using Milarel.Components.Common.Graphic.ImageNumber;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Milarel.Common.MilarelGameFacilitator;
+using static Milarel.Common.MilarelGameFacilitator;
 using Milarel.Components.Common.Graphic.ImageNumber;
-using Milarel.LocalMasterData.RunStageTable;
+using static Milarel.LocalMasterData.RunStageTable;
 using RenmeTra.UI.Components.ScrollListView;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Milarel.Components.Common.ScrollListView;
-using Milarel.LocalMasterData.RunStageTable;
+using static Milarel.LocalMasterData.RunStageTable;
 using UnityEngine;
 using RenmeTra.UI;
 using UnityEngine.Events;
@@ -35,7 +35,7 @@ namespace Milarel.UI.StageSelectScene
 			}
 		}
 
-		public void AcceptStageData(List<LocalMasterData.RunStageTable.Data> stageMasterDatas, LocalSaveData.Data.UserScore userScore, Common.MilarelGameFacilitator.PlayModeSettings playModeSettings)
+		public void AcceptStageData(List<LocalMasterData.RunStageTable.Data> stageMasterDatas, LocalSaveData.Data.UserScore userScore, Milarel.Common.MilarelGameFacilitator.PlayModeSettings playModeSettings)
 		{
 			// Courses are grouped ten per cell; 23 courses make pages of 10, 10 and 3. With no
 			// courses the list gets no cells at all.

@@ -1,6 +1,6 @@
 using System;
 using Milarel.Components.Common.Graphic.ImageNumber;
-using Milarel.LocalSaveData.Data.UserScore;
+using static Milarel.LocalSaveData.Data.UserScore;
 using RenmeTra.UI;
 using UnityEngine;
 using UnityEngine.UI;

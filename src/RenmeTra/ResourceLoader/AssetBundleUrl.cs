@@ -1,4 +1,4 @@
-namespace RenmeTra.ResourceLoader.RenmeTra.ResourceLoader
+namespace RenmeTra.ResourceLoader
 {
   /// <summary>
   /// アセットバンドルのダウンロード先URL取得の規約を規定するクラス

@@ -1,0 +1,106 @@
+// Stand-in for the Unity engine (Animator and animation assets): Play sets the state and its
+// normalized time, which then grows with the frame time over a short placeholder length;
+// parameters are stored. Not Unity's source.
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class RuntimeAnimatorController : Object
+    {
+    }
+
+    public class AnimationClip : Object
+    {
+    }
+
+    public class AnimatorOverrideController : RuntimeAnimatorController
+    {
+        private readonly Dictionary<string, AnimationClip> overrides = new Dictionary<string, AnimationClip>();
+
+        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+
+        public AnimationClip this[string name]
+        {
+            get => overrides.TryGetValue(name, out var clip) ? clip : null;
+            set => overrides[name] = value;
+        }
+    }
+
+    public enum AnimatorUpdateMode
+    {
+        Normal,
+        AnimatePhysics,
+        UnscaledTime,
+    }
+
+    public struct AnimatorStateInfo
+    {
+        public int fullPathHash { get; internal set; }
+        public int shortNameHash { get; internal set; }
+        public float normalizedTime { get; internal set; }
+        public float length => Animator.PlaceholderLength;
+    }
+
+    internal interface IFrameDriven
+    {
+        void Tick();
+    }
+
+    public class Animator : Behaviour, IFrameDriven
+    {
+        /// <summary>Every state lasts this long; there are no real clips.</summary>
+        internal const float PlaceholderLength = 0.25f;
+
+        [SerializeField] private RuntimeAnimatorController m_Controller;
+        private readonly Dictionary<int, object> parameters = new Dictionary<int, object>();
+        private AnimatorStateInfo state;
+
+        public RuntimeAnimatorController runtimeAnimatorController
+        {
+            get => m_Controller;
+            set => m_Controller = value;
+        }
+
+        public float speed { get; set; } = 1f;
+
+        public AnimatorUpdateMode updateMode { get; set; }
+
+        public int layerCount => 1;
+
+        /// <summary>A stable hash of the name (FNV-1a), the same on every run.</summary>
+        public static int StringToHash(string name)
+        {
+            unchecked
+            {
+                uint hash = 2166136261;
+                foreach (var c in name) hash = (hash ^ c) * 16777619;
+                return (int)hash;
+            }
+        }
+
+        public void Play(string stateName, int layer = -1, float normalizedTime = 0f) =>
+            Play(StringToHash(stateName.Contains(".") ? stateName : "Base Layer." + stateName), layer, normalizedTime);
+
+        public void Play(int stateNameHash, int layer = -1, float normalizedTime = 0f)
+        {
+            state = new AnimatorStateInfo { fullPathHash = stateNameHash, shortNameHash = stateNameHash, normalizedTime = normalizedTime };
+        }
+
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => state;
+
+        public void SetBool(int id, bool value) => parameters[id] = value;
+
+        public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
+
+        public bool GetBool(int id) => parameters.TryGetValue(id, out var value) && (bool)value;
+
+        public bool GetBool(string name) => GetBool(StringToHash(name));
+
+        public void Update(float deltaTime)
+        {
+            state.normalizedTime += deltaTime * speed / PlaceholderLength;
+        }
+
+        void IFrameDriven.Tick() => Update(updateMode == AnimatorUpdateMode.UnscaledTime ? Time.unscaledDeltaTime : Time.deltaTime);
+    }
+}

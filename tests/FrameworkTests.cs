@@ -1,0 +1,114 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Security.Cryptography;
+using Milarel.Common.Resource;
+using Milarel.LocalSaveData;
+using Milarel.LocalSaveData.Data;
+using RenmeTra.SceneFsm;
+using RenmeTra.Security;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>The framework parts that need no running frame loop.</summary>
+public class FrameworkTests
+{
+    [Fact]
+    public void ScoresAreSavedEncryptedAndReadBack()
+    {
+        Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "save-" + Guid.NewGuid().ToString("N"));
+        var score = SaveData.CreateInstance<UserScore>();
+        var blank = score.FindScore(7);
+        Assert.Equal(0f, blank.BestTimeInTrial);
+        Assert.Null(score.Scores);
+        blank.BestTimeInTrial = 12.5f;
+        blank.ClearedInTrial = true;
+        score.UpdateScore(blank);
+        score.UpdateScore(new UserScore.ScoresData { StageId = 7, BestTimeInTrial = 11f, ClearedInTrial = true });
+        score.Save();
+
+        var file = Directory.GetFiles(Path.Combine(Application.persistentDataPath, "LocalStorage")).Single();
+        Assert.DoesNotContain("bestTimeInTrial", File.ReadAllText(file));
+
+        var loaded = SaveData.Load<UserScore>();
+        Assert.Single(loaded.Scores);
+        Assert.Equal(11f, loaded.FindScore(7).BestTimeInTrial);
+        Assert.True(loaded.FindScore(7).ClearedInTrial);
+        Assert.Throws<CryptographicException>(() => SaveData.Load<UserScore>("CRYPT_KEY_PLACEHOLDER", "another password"));
+
+        SaveData.Delete<UserScore>();
+        Assert.Null(SaveData.Load<UserScore>());
+    }
+
+    [Fact]
+    public void HistoryDropsTheOldestPastItsCapacityAndPopsTheNewest()
+    {
+        var history = new History(2);
+        history.Push(typeof(string), "Scene/A");
+        history.Push(typeof(string), "Scene/B");
+        history.Push(typeof(string), "Scene/C");
+
+        Assert.Equal(2, history.HistoryCount());
+        Assert.Equal("Scene/C", history.Pop().ScenePrefabPath);
+        Assert.Equal("Scene/B", history.Pop().ScenePrefabPath);
+        Assert.Null(history.Pop());
+    }
+
+    [Fact]
+    public void AssetBundleUrlsCarryTheVersionOrTheFallback()
+    {
+        var url = new MilarelAssetBundleUrl("127.0.0.1:8000", MilarelAssetBundleUrl.IfNotfoundVersionNumberTypes.Fixed);
+        url.AcceptFixedVersionNumber(1);
+        Assert.Equal("http://127.0.0.1:8000/assetbundle/WebGL?v=1", url.GetAssetBundleUrlByName("WebGL", -1));
+        Assert.Equal("http://127.0.0.1:8000/assetbundle/WebGL?v=42", url.GetAssetBundleUrlByName("WebGL", 42));
+
+        var timed = new MilarelAssetBundleUrl("host", MilarelAssetBundleUrl.IfNotfoundVersionNumberTypes.CurrentTime);
+        var version = double.Parse(timed.GetAssetBundleUrlByName("a", -1).Split('=')[1], System.Globalization.CultureInfo.InvariantCulture);
+        Assert.InRange(version, DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 5, DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 5);
+    }
+
+    [Fact]
+    public void XorMaskingTwiceRestoresTheValue()
+    {
+        var seed = Xor.CreateRandomSeed(1234);
+        Assert.Equal(seed, Xor.CreateRandomSeed(1234));
+        Assert.NotEqual(3.25f, Xor.Mask(3.25f, seed));
+        Assert.Equal(3.25f, Xor.Mask(Xor.Mask(3.25f, seed), seed));
+        Assert.Equal(-7.5, Xor.Mask(Xor.Mask(-7.5, seed), seed));
+        Assert.Equal(99, Xor.Mask(Xor.Mask(99, seed), seed));
+        Assert.Equal(ulong.MaxValue, Xor.Mask(Xor.Mask(ulong.MaxValue, seed), seed));
+    }
+
+    [Fact]
+    public void RsaParsesTheModulusAndExponentOfAGeneratedKey()
+    {
+        using (var provider = new RSACryptoServiceProvider(1024))
+        {
+            var key = provider.ExportParameters(false);
+            var inner = Der(0x30, Concat(Der(0x02, Concat(new byte[] { 0 }, key.Modulus)), Der(0x02, key.Exponent)));
+            var algorithm = Der(0x30, Concat(Der(0x06, new byte[] { 0x2a, 0x86, 0x48, 0x86, 0xf7, 0x0d, 0x01, 0x01, 0x01 }), new byte[] { 0x05, 0x00 }));
+            var publicKey = Der(0x30, Concat(algorithm, Der(0x03, Concat(new byte[] { 0 }, inner))));
+
+            byte[] modulus = null, exponent = null;
+            var parse = typeof(History).Assembly.GetType("RSA").GetMethod("SimpleParseASN1", BindingFlags.Public | BindingFlags.Static);
+            var arguments = new object[] { Convert.ToBase64String(publicKey), modulus, exponent };
+            parse.Invoke(null, arguments);
+
+            Assert.Equal(Concat(new byte[] { 0 }, key.Modulus), (byte[])arguments[1]);
+            Assert.Equal(key.Exponent, (byte[])arguments[2]);
+        }
+    }
+
+    private static byte[] Concat(params byte[][] parts) => parts.SelectMany(p => p).ToArray();
+
+    private static byte[] Der(byte tag, byte[] content)
+    {
+        var length = content.Length < 128 ? new[] { (byte)content.Length }
+            : content.Length < 256 ? new byte[] { 0x81, (byte)content.Length }
+            : new byte[] { 0x82, (byte)(content.Length >> 8), (byte)content.Length };
+        return Concat(new[] { tag }, length, content);
+    }
+}
