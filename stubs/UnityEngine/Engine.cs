@@ -71,6 +71,8 @@ namespace UnityEngine
             pendingDestroy.Clear();
             Time.Reset();
             Resources.ClearCache();
+            PlayerPrefs.Reload();
+            Application.ClearLogCallbacks();
         }
 
         private static List<MonoBehaviour> LiveBehaviours() =>

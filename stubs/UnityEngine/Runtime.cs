@@ -81,6 +81,8 @@ namespace UnityEngine
 
         public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
 
+        internal static void ClearLogCallbacks() => logMessageReceivedThreaded = null;
+
         internal static void Report(string condition, string stackTrace, LogType type) =>
             logMessageReceivedThreaded?.Invoke(condition, stackTrace, type);
     }

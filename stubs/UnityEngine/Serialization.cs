@@ -219,7 +219,8 @@ namespace UnityEngine
         /// component its object with the keys "$children" (child objects, each with "$type"),
         /// "$components" (more components on the same object), "$name", "$active", "$position",
         /// "$scale". A field of an Object type takes a resource path (a string) or an inline
-        /// object; a component field left out gets a blank child carrying that component.
+        /// object; a component field left out gets a blank child carrying that component. Every
+        /// object it makes has a RectTransform, which places a world object as a Transform does.
         /// </summary>
         public static Object Build(Type type, JObject json, string assetName)
         {
@@ -242,6 +243,7 @@ namespace UnityEngine
 
         private static Component BuildOn(GameObject gameObject, Type type, JObject json, List<Type> building)
         {
+            gameObject.AddComponent(typeof(RectTransform));
             var component = gameObject.GetComponent(type) ?? gameObject.AddComponent(type);
             if (json.TryGetValue("$name", out var name)) gameObject.name = (string)name;
             if (json.TryGetValue("$position", out var position)) gameObject.transform.localPosition = position.ToObject<Vector3>();

@@ -246,11 +246,14 @@ namespace UnityEngine
             ? parentRect.rect.size
             : new Vector2(Screen.width, Screen.height);
 
+        /// <summary>A canvas at the root covers the screen; any other rect follows its anchors.</summary>
         public Rect rect
         {
             get
             {
-                var size = Vector2.Scale(ParentSize, anchorMax - anchorMin) + sizeDelta;
+                var size = !(parentTransform is RectTransform) && GetComponent<Canvas>() != null
+                    ? new Vector2(Screen.width, Screen.height)
+                    : Vector2.Scale(ParentSize, anchorMax - anchorMin) + sizeDelta;
                 return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
             }
         }

@@ -9,6 +9,6 @@ namespace Milarel.Common.Network
         public static readonly string ApplicationServerHost = string.Empty;
 
         // AssetBundle サーバのホスト
-        public static readonly string AssetBundleHost = string.Empty;
+        public static readonly string AssetBundleHost = System.Environment.GetEnvironmentVariable("ASSETBUNDLE_HOST") ?? string.Empty;
     }
 }
