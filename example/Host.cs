@@ -4,6 +4,7 @@ using Stopwatch = System.Diagnostics.Stopwatch;
 using System.Globalization;
 using System.Linq;
 using Milarel.Common;
+using Milarel.Components.Common.Graphic.ImageNumber;
 using RenmeTra.SceneFsm;
 using RenmeTra.UI;
 using UnityEngine;
@@ -33,6 +34,9 @@ public class Host
 
     public MilarelGameFacilitator Facilitator { get; }
 
+    /// <summary>Frames keep to the clock; a test may run them at full speed once nothing waits on the network.</summary>
+    public bool RealTime { get; set; } = true;
+
     /// <summary>Runs frames for the given time, as fast as the clock allows.</summary>
     public void Wait(float seconds)
     {
@@ -42,7 +46,7 @@ public class Host
             Engine.Frame(FrameSeconds);
             Report();
             var ahead = frame * FrameSeconds - clock.Elapsed.TotalSeconds;
-            if (ahead > 0) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(ahead));
+            if (RealTime && ahead > 0) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(ahead));
         }
     }
 
@@ -117,7 +121,7 @@ public class Host
     /// </summary>
     private void Deliver<T>(string name, Action<T> handle)
     {
-        var found = Shown().LastOrDefault(o => o.name == name && o.GetComponents<T>().Length > 0);
+        var found = Shown().LastOrDefault(o => (o.name == name || o.name == name + "(Clone)") && o.GetComponents<T>().Length > 0);
         if (found == null)
         {
             Console.WriteLine("nothing to " + typeof(T).Name + " named " + name);
@@ -136,7 +140,7 @@ public class Host
         }
     }
 
-    /// <summary>Active objects, leaving out a closed UI and what lies under it.</summary>
+    /// <summary>Active objects, leaving out a closed UI, a thing scaled to nothing, and what lies under them.</summary>
     private static IEnumerable<GameObject> Shown()
     {
         return Engine.SceneObjects().Where(o => o.activeInHierarchy && !Hidden(o.transform));
@@ -147,7 +151,7 @@ public class Host
         for (var t = node; t != null; t = t.parent)
         {
             var ui = t.GetComponent<UIBase>();
-            if (ui != null && ui.IsClosed) return true;
+            if ((ui != null && ui.IsClosed) || t.localScale.x == 0f || t.localScale.y == 0f) return true;
         }
         return false;
     }
@@ -157,7 +161,7 @@ public class Host
     {
         foreach (var o in Shown())
         {
-            var text = o.GetComponent<Text>();
+            var text = o.GetComponent<Text>()?.text ?? o.GetComponent<ImageNumber>()?.text ?? string.Empty;
             var parts = o.GetComponents<Component>().Where(c => c is UIBase || c is Selectable || c is Graphic)
                 .Select(c => c.GetType().Name).ToList();
             if (parts.Count == 0) continue;
@@ -165,7 +169,7 @@ public class Host
             for (var t = o.transform.parent; t != null; t = t.parent) depth++;
             var slider = o.GetComponent<Slider>();
             Console.WriteLine(new string(' ', depth * 2) + o.name + " [" + string.Join(", ", parts) + "]"
-                + (text != null && text.text.Length > 0 ? " \"" + text.text.Replace("\n", "\\n") + "\"" : "")
+                + (text.Length > 0 ? " \"" + text.Replace("\n", "\\n") + "\"" : "")
                 + (slider != null ? " = " + slider.value.ToString(CultureInfo.InvariantCulture) : ""));
         }
     }

@@ -46,7 +46,15 @@ namespace UnityEngine
             foreach (var behaviour in behaviours.Where(b => b.started && Runs(b))) Send(behaviour, "Update");
             foreach (var driven in SceneObjects().Where(o => o.activeInHierarchy).SelectMany(o => o.components).OfType<IFrameDriven>().ToList())
             {
-                if (!(driven is Behaviour behaviour) || behaviour.enabled) driven.Tick();
+                if (driven is Behaviour behaviour && !behaviour.enabled) continue;
+                try
+                {
+                    driven.Tick();
+                }
+                catch (Exception exception)
+                {
+                    Debug.LogException(exception);
+                }
             }
             foreach (var behaviour in behaviours.Where(b => !b.isDestroyed && b.gameObject.activeInHierarchy))
             {

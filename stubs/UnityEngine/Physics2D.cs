@@ -16,9 +16,16 @@ namespace UnityEngine
 
     public class Rigidbody2D : Component
     {
+        [SerializeField] private float m_GravityScale = 1f;
+
         public Vector2 velocity { get; set; }
-        public float gravityScale { get; set; } = 1f;
         public bool simulated { get; set; } = true;
+
+        public float gravityScale
+        {
+            get => m_GravityScale;
+            set => m_GravityScale = value;
+        }
 
         public void AddForce(Vector2 force, ForceMode2D mode = ForceMode2D.Force) =>
             velocity += mode == ForceMode2D.Impulse ? force : force * Time.fixedDeltaTime;
@@ -138,17 +145,27 @@ namespace UnityEngine
             SendTriggers(colliders);
         }
 
-        /// <summary>Moves the body; a move into a solid box is undone and stops the velocity on that axis.</summary>
+        /// <summary>
+        /// Moves the body along one axis; a box it runs into pushes it back to touch that box and
+        /// stops its velocity on that axis. Boxes it already overlapped do not stop it.
+        /// </summary>
         private static void Move(Rigidbody2D body, List<Collider2D> own, List<Collider2D> others, Vector2 delta)
         {
             if (delta == Vector2.zero) return;
             var transform = body.transform;
-            var before = transform.position;
-            transform.position = before + (Vector3)delta;
-            if (own.Any(c => others.Any(o => o.WorldBox.Overlaps(c.WorldBox))))
+            var overlapped = others.Where(o => own.Any(c => o.WorldBox.Overlaps(c.WorldBox))).ToList();
+            transform.position += (Vector3)delta;
+            foreach (var mine in own)
             {
-                transform.position = before;
-                body.velocity = delta.x != 0 ? new Vector2(0f, body.velocity.y) : new Vector2(body.velocity.x, 0f);
+                foreach (var other in others.Except(overlapped))
+                {
+                    Rect a = mine.WorldBox, b = other.WorldBox;
+                    if (!a.Overlaps(b)) continue;
+                    var back = delta.x > 0 ? b.xMin - a.xMax : delta.x < 0 ? b.xMax - a.xMin : 0f;
+                    var backY = delta.y > 0 ? b.yMin - a.yMax : delta.y < 0 ? b.yMax - a.yMin : 0f;
+                    transform.position += new Vector3(back, backY);
+                    body.velocity = delta.x != 0 ? new Vector2(0f, body.velocity.y) : new Vector2(body.velocity.x, 0f);
+                }
             }
         }
 
@@ -160,7 +177,7 @@ namespace UnityEngine
                 foreach (var b in colliders)
                 {
                     if (a == b || a.gameObject == b.gameObject || !(a.isTrigger || b.isTrigger)) continue;
-                    if (a.GetComponentInParent<Rigidbody2D>() == null && b.GetComponentInParent<Rigidbody2D>() == null) continue;
+                    if (!Simulated(a) && !Simulated(b)) continue;
                     if (a.WorldBox.Overlaps(b.WorldBox)) now.Add(new KeyValuePair<Collider2D, Collider2D>(a, b));
                 }
             }
@@ -171,6 +188,12 @@ namespace UnityEngine
             }
             touching.Clear();
             touching.UnionWith(now);
+        }
+
+        private static bool Simulated(Collider2D collider)
+        {
+            var body = collider.GetComponentInParent<Rigidbody2D>();
+            return body != null && body.simulated;
         }
 
         /// <summary>The object of the first collider hears about the second.</summary>

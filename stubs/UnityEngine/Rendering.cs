@@ -21,10 +21,24 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
+        [SerializeField] private bool m_Orthographic;
+        [SerializeField] private float m_OrthographicSize = 5f;
+
         public CameraClearFlags clearFlags { get; set; }
         public int cullingMask { get; set; } = -1;
-        public bool orthographic { get; set; }
-        public float orthographicSize { get; set; } = 5f;
+
+        public bool orthographic
+        {
+            get => m_Orthographic;
+            set => m_Orthographic = value;
+        }
+
+        public float orthographicSize
+        {
+            get => m_OrthographicSize;
+            set => m_OrthographicSize = value;
+        }
+
         public bool useOcclusionCulling { get; set; }
 
         public static Camera main => Object.FindObjectOfType<Camera>();

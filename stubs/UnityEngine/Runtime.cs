@@ -52,6 +52,9 @@ namespace UnityEngine
 
     public static class Debug
     {
+        /// <summary>The stand-in runs the game as a development build.</summary>
+        public static bool isDebugBuild => true;
+
         public static void Log(object message) => Write(LogType.Log, message);
 
         public static void LogWarning(object message) => Write(LogType.Warning, message);
@@ -65,7 +68,7 @@ namespace UnityEngine
         private static void Write(LogType type, object message, string stackTrace = "")
         {
             var text = message == null ? "Null" : message.ToString();
-            Console.WriteLine(type == LogType.Log ? text : type + ": " + text);
+            Console.WriteLine(type == LogType.Log ? text : type + ": " + text + (string.IsNullOrEmpty(stackTrace) ? "" : "\n" + stackTrace));
             Application.Report(text, stackTrace ?? string.Empty, type);
         }
     }
@@ -81,7 +84,16 @@ namespace UnityEngine
 
         public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
 
-        internal static void ClearLogCallbacks() => logMessageReceivedThreaded = null;
+        /// <summary>Raised by Quit; the host ends the program on it.</summary>
+        public static event Action quitting;
+
+        public static void Quit() => quitting?.Invoke();
+
+        internal static void ClearLogCallbacks()
+        {
+            logMessageReceivedThreaded = null;
+            quitting = null;
+        }
 
         internal static void Report(string condition, string stackTrace, LogType type) =>
             logMessageReceivedThreaded?.Invoke(condition, stackTrace, type);
@@ -201,10 +213,11 @@ namespace UnityEngine
         public static void Reload() => values = null;
     }
 
+    /// <summary>The project's layers: Unity's built-in ones and the run game's Player and Stage.</summary>
     public struct LayerMask
     {
         private static readonly List<string> names = new List<string>
-            { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
+            { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "Player", "Stage" };
 
         /// <summary>Unknown names give -1, as in Unity.</summary>
         public static int NameToLayer(string layerName) => names.IndexOf(layerName);

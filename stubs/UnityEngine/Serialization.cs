@@ -217,8 +217,8 @@ namespace UnityEngine
         /// <summary>
         /// Builds an asset of the given type from its prefab JSON: its serialized fields, and for a
         /// component its object with the keys "$children" (child objects, each with "$type"),
-        /// "$components" (more components on the same object), "$name", "$active", "$position",
-        /// "$scale". A field of an Object type takes a resource path (a string) or an inline
+        /// "$components" (more components on the same object), "$name", "$layer", "$active",
+        /// "$position", "$scale". A field of an Object type takes a resource path (a string) or an inline
         /// object; a component field left out gets a blank child carrying that component. Every
         /// object it makes has a RectTransform, which places a world object as a Transform does.
         /// </summary>
@@ -241,17 +241,25 @@ namespace UnityEngine
             return created;
         }
 
-        private static Component BuildOn(GameObject gameObject, Type type, JObject json, List<Type> building)
+        private static Component BuildOn(GameObject gameObject, Type type, JObject json, List<Type> building, Component onto = null)
         {
             gameObject.AddComponent(typeof(RectTransform));
-            var component = gameObject.GetComponent(type) ?? gameObject.AddComponent(type);
+            var component = onto ?? gameObject.GetComponent(type) ?? gameObject.AddComponent(type);
             if (json.TryGetValue("$name", out var name)) gameObject.name = (string)name;
+            if (json.TryGetValue("$layer", out var layer)) gameObject.layer = LayerMask.NameToLayer((string)layer);
             if (json.TryGetValue("$position", out var position)) gameObject.transform.localPosition = position.ToObject<Vector3>();
             if (json.TryGetValue("$scale", out var scale)) gameObject.transform.localScale = scale.ToObject<Vector3>();
             building.Add(type);
             if (json.TryGetValue("$components", out var extra))
             {
-                foreach (JObject more in extra) BuildOn(gameObject, FindType((string)more["$type"]), more, building);
+                // Each entry fills a component of its type that no entry filled yet, else a new one.
+                var filled = new List<Component> { component };
+                foreach (JObject more in extra)
+                {
+                    var moreType = FindType((string)more["$type"]);
+                    var free = gameObject.components.FirstOrDefault(c => moreType.IsInstanceOfType(c) && !filled.Contains(c));
+                    filled.Add(BuildOn(gameObject, moreType, more, building, free ?? gameObject.AddComponent(moreType)));
+                }
             }
             if (json.TryGetValue("$children", out var children))
             {
@@ -284,6 +292,10 @@ namespace UnityEngine
                 {
                     field.SetValue(target, BuildChild(owner, field.FieldType, new JObject(), field.Name, building));
                 }
+                else if (owner != null && field.FieldType == typeof(GameObject) && field.GetValue(target) == null)
+                {
+                    field.SetValue(target, BuildChild(owner, typeof(RectTransform), new JObject(), field.Name, building).gameObject);
+                }
                 else if (owner != null && field.GetValue(target) is object nested && !nested.GetType().IsPrimitive
                          && !(nested is string) && !(nested is Object) && !(nested is IEnumerable) && nested.GetType().IsClass)
                 {
@@ -301,6 +313,7 @@ namespace UnityEngine
                 var json = (JObject)token;
                 var actual = json.TryGetValue("$type", out var typeName) ? FindType((string)typeName) : type;
                 if (owner != null && typeof(Component).IsAssignableFrom(actual)) return BuildChild(owner, actual, json, name, building);
+                if (owner != null && actual == typeof(GameObject)) return BuildChild(owner, typeof(RectTransform), json, name, building).gameObject;
                 return Build(actual, json, name);
             }
             if (type.IsArray)

@@ -144,7 +144,7 @@ namespace Milarel.Scene.ApplicationInitializeScene
             {
                 this.scene = this.GetScene<ApplicationInitializeScene>();
                 // The final argument is passed as true when moving to the title scene.
-                scene.Facilitator.StartScene( "TitleScene", null, true );
+                scene.Facilitator.StartScene( TitleScene.TitleScene.ScenePrefabPath, null, true );
             }
 
             public override void OnExitState()
