@@ -94,6 +94,9 @@ namespace DG.Tweening
     internal class TweenRunner : MonoBehaviour
     {
         private void Update() => DOTween.Update(Time.deltaTime);
+
+        /// <summary>Only a reset of the engine destroys the runner: its tweens go with it.</summary>
+        private void OnDestroy() => DOTween.playing.Clear();
     }
 
     public abstract class Tween
