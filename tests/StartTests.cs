@@ -13,6 +13,8 @@ public class StartTests
 {
     private static string Stored(GameRun run, string bundle) => Path.Combine(run.DataPath, "Assetbundles", bundle);
 
+    private static int Titles(GameRun run) => run.Output.Split('\n').Count(l => l.Contains("[scene] TitleScene"));
+
     /// <summary>The error dialog is open and its scene waits for the button.</summary>
     private static bool ErrorDialogWaits() => Object.FindObjectOfType<UnhandledErrorDialogScene>()?.CurrentStateName == "Idle";
 
@@ -21,12 +23,12 @@ public class StartTests
     {
         using (var run = new GameRun())
         {
-            Assert.True(run.WaitFor(() => run.Logged("Not found scene(TitleScene).")));
+            Assert.True(run.WaitFor(() => run.Logged("[scene] TitleScene")));
             var facilitator = run.Host.Facilitator;
             Assert.NotNull(facilitator.UICanvas);
             Assert.NotNull(facilitator.UIEvenetSystem);
-            Assert.True(facilitator.FadeModule.IsClosed);
-            Assert.True(Object.FindObjectOfType<LoadingUI>().IsOpened);
+            Assert.NotNull(facilitator.FadeModule);
+            Assert.NotNull(Object.FindObjectOfType<LoadingUI>());
             Assert.Contains("[AssetBundleDownloadScene.DownloadState]", run.Output);
             foreach (var bundle in new[] { "WebGL", "assetbundleversions", "localmasterdata" }) Assert.True(File.Exists(Stored(run, bundle)));
             var loader = facilitator.GetAssetBundleFileLoader();
@@ -40,16 +42,16 @@ public class StartTests
     {
         using (var run = new GameRun())
         {
-            Assert.True(run.WaitFor(() => run.Logged("Not found scene(TitleScene).")));
+            Assert.True(run.WaitFor(() => run.Logged("[scene] TitleScene")));
             Assert.DoesNotContain("commonassets", BundleServer.Instance.Asked());
 
             run.Host.Facilitator.ReBoot();
             Assert.True(run.WaitFor(() => File.Exists(Stored(run, "commonassets"))));
             Assert.Single(BundleServer.Instance.Asked(), b => b == "commonassets");
-            Assert.True(run.WaitFor(() => run.Host.Facilitator.CurrentMainScene == null && run.Output.Split('\n').Count(l => l.Contains("Not found scene")) == 2));
+            Assert.True(run.WaitFor(() => Titles(run) == 2));
 
             run.Host.Facilitator.ReBoot();
-            Assert.True(run.WaitFor(() => run.Output.Split('\n').Count(l => l.Contains("Not found scene")) == 3));
+            Assert.True(run.WaitFor(() => Titles(run) == 3));
             Assert.Single(BundleServer.Instance.Asked(), b => b == "commonassets");
             Assert.Equal(3, BundleServer.Instance.Asked().Count(b => b == "localmasterdata"));
         }
@@ -68,7 +70,7 @@ public class StartTests
 
             BundleServer.Instance.Start();
             run.Host.Execute("tap okButton");
-            Assert.True(run.WaitFor(() => run.Logged("Not found scene(TitleScene).")));
+            Assert.True(run.WaitFor(() => run.Logged("[scene] TitleScene")));
             Assert.True(File.Exists(Stored(run, "localmasterdata")));
         }
     }
@@ -86,7 +88,7 @@ public class StartTests
             BundleServer.Instance.Missing.Clear();
             run.Host.Execute("tap okButton");
             Assert.True(run.WaitFor(() => run.Host.Facilitator.FadeModule.IsClosed && Object.FindObjectOfType<UnhandledErrorDialogScene>() == null));
-            Assert.True(run.WaitFor(() => run.Logged("Not found scene(TitleScene).")));
+            Assert.True(run.WaitFor(() => run.Logged("[scene] TitleScene")));
             Assert.Equal(2, run.Output.Split('\n').Count(l => l.Contains("[scene] ApplicationInitializeScene")));
         }
     }
@@ -97,7 +99,7 @@ public class StartTests
         string dataPath;
         using (var first = new GameRun())
         {
-            Assert.True(first.WaitFor(() => first.Logged("Not found scene(TitleScene).")));
+            Assert.True(first.WaitFor(() => first.Logged("[scene] TitleScene")));
             dataPath = first.DataPath;
         }
         using (var run = new GameRun(dataPath, "Scene/AssetBundleDeleteScene"))

@@ -279,27 +279,48 @@ namespace UnityEngine
             return BuildOn(child, type, json, building);
         }
 
+        /// <summary>
+        /// Sets the fields the JSON gives. As in Unity, a left-out array or list is empty and a
+        /// left-out serializable class is a fresh instance; a left-out component or GameObject
+        /// field of a prefab gets a blank child.
+        /// </summary>
         private static void Populate(object target, JObject json, GameObject owner, List<Type> building)
         {
             foreach (var field in Fields(target.GetType()))
             {
+                var type = field.FieldType;
+                var value = field.GetValue(target);
                 if (json != null && json.TryGetValue(field.Name, out var token))
                 {
-                    field.SetValue(target, Read(field.FieldType, token, field.GetValue(target), owner, field.Name, building));
+                    field.SetValue(target, Read(type, token, value, owner, field.Name, building));
                 }
-                else if (owner != null && typeof(Component).IsAssignableFrom(field.FieldType) && !field.FieldType.IsAbstract
-                         && field.GetValue(target) == null && !building.Contains(field.FieldType))
+                else if (value != null || building.Contains(type))
                 {
-                    field.SetValue(target, BuildChild(owner, field.FieldType, new JObject(), field.Name, building));
+                    if (value != null && !(value is Object) && !(value is string) && !(value is IEnumerable) && type.IsClass) Populate(value, null, owner, building);
                 }
-                else if (owner != null && field.FieldType == typeof(GameObject) && field.GetValue(target) == null)
+                else if (typeof(Component).IsAssignableFrom(type))
                 {
-                    field.SetValue(target, BuildChild(owner, typeof(RectTransform), new JObject(), field.Name, building).gameObject);
+                    if (owner != null && !type.IsAbstract) field.SetValue(target, BuildChild(owner, type, new JObject(), field.Name, building));
                 }
-                else if (owner != null && field.GetValue(target) is object nested && !nested.GetType().IsPrimitive
-                         && !(nested is string) && !(nested is Object) && !(nested is IEnumerable) && nested.GetType().IsClass)
+                else if (type == typeof(GameObject))
                 {
-                    Populate(nested, null, owner, building);
+                    if (owner != null) field.SetValue(target, BuildChild(owner, typeof(RectTransform), new JObject(), field.Name, building).gameObject);
+                }
+                else if (type.IsArray)
+                {
+                    field.SetValue(target, Array.CreateInstance(type.GetElementType(), 0));
+                }
+                else if (type.IsGenericType)
+                {
+                    field.SetValue(target, Activator.CreateInstance(type));
+                }
+                else if (type.IsClass && type != typeof(string) && !typeof(Object).IsAssignableFrom(type))
+                {
+                    var created = Create(type);
+                    building.Add(type);
+                    Populate(created, null, owner, building);
+                    building.Remove(type);
+                    field.SetValue(target, created);
                 }
             }
         }
