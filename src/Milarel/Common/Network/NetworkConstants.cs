@@ -6,7 +6,7 @@ namespace Milarel.Common.Network
     public class NetworkConstants
     {
         // アプリケーションサーバのホスト
-        public static readonly string ApplicationServerHost = string.Empty;
+        public static readonly string ApplicationServerHost = System.Environment.GetEnvironmentVariable("APPLICATION_SERVER_HOST") ?? string.Empty;
 
         // AssetBundle サーバのホスト
         public static readonly string AssetBundleHost = System.Environment.GetEnvironmentVariable("ASSETBUNDLE_HOST") ?? string.Empty;
