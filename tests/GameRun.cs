@@ -29,6 +29,7 @@ public sealed class BundleServer
         port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
         Environment.SetEnvironmentVariable("ASSETBUNDLE_HOST", "127.0.0.1:" + port);
+        Environment.SetEnvironmentVariable("APPLICATION_SERVER_HOST", "127.0.0.1:" + AppServer.FreePort());
         var root = AppDomain.CurrentDomain.BaseDirectory;
         while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root);
         folder = Path.Combine(root, "stubs", "assetbundle-server", "assetbundle");
