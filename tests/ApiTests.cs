@@ -97,7 +97,7 @@ public class ApiTests : IClassFixture<AppServer>
     /// </summary>
     private static ApplicationInitializeScene Scene(GameRun run, string state)
     {
-        Assert.True(run.WaitFor(() => run.Logged("[ApplicationInitializeScene.DownloadInitialResourceState]")));
+        Assert.True(run.WaitFor(() => run.Host.Facilitator.CurrentMainScene?.CurrentStateName == "Idle"));
         var scene = new GameObject("ApplicationInitializeScene").AddComponent<ApplicationInitializeScene>();
         // Its own states send "Next", which leads nowhere here, so the scene stays in this state.
         JsonUtility.FromJsonOverwrite("{\"InitialStateInfo\":{\"Name\":\"" + state + "\",\"Action\":\"Milarel.Scene.ApplicationInitializeScene.ApplicationInitializeScene+" + state + "State\"}}", scene);

@@ -22,6 +22,8 @@ namespace UnityEngine
             ContractResolver = new UnityFieldResolver(),
             ConstructorHandling = ConstructorHandling.AllowNonPublicDefaultConstructor,
             ObjectCreationHandling = ObjectCreationHandling.Replace,
+            // Like Unity's, a value of another type than its field leaves the field as it was.
+            Error = (sender, args) => args.ErrorContext.Handled = true,
         };
 
         public static string ToJson(object obj) => ToJson(obj, false);

@@ -1,8 +1,8 @@
 #!/usr/bin/env python3
 # Stand-in for the game's application server: answers each JSON-RPC 2.0 call posted to it, single
-# or batched, in the envelope that the game's MilarelApiResponse reads (jsonrpc as the whole number its
-# int field takes, the call's id, its params back as the result, an error object with code 0 and
-# the server's UNIX time in seconds). HTTPS on 127.0.0.1 with a self-signed certificate that
+# or batched, in the envelope that the game's MilarelApiResponse reads (jsonrpc "2.0", the call's
+# id, its params back as the result, an error object with code 0 and the server's UNIX time in
+# seconds). HTTPS on 127.0.0.1 with a self-signed certificate that
 # openssl makes at start. Prints each call and its answer. Usage: server.py PORT
 import http.server
 import json
@@ -15,7 +15,7 @@ import time
 
 
 def answer(call):
-    return {"jsonrpc": 2, "id": call.get("id"), "result": call.get("params"),
+    return {"jsonrpc": "2.0", "id": call.get("id"), "result": call.get("params"),
             "error": {"code": 0, "message": ""}, "timestamp": int(time.time())}
 
 
