@@ -262,5 +262,8 @@ namespace UnityEngine.UI
             get => m_Alignment;
             set => m_Alignment = value;
         }
+
+        /// <summary>One quad for each character, laid out by TextLayout.</summary>
+        protected override void OnPopulateMesh(VertexHelper vh) => TextLayout.Fill(this, vh);
     }
 }
