@@ -246,12 +246,12 @@ namespace UnityEngine
             ? parentRect.rect.size
             : new Vector2(Screen.width, Screen.height);
 
-        /// <summary>A canvas at the root covers the screen; any other rect follows its anchors.</summary>
+        /// <summary>A canvas under no other canvas covers the screen; any other rect follows its anchors.</summary>
         public Rect rect
         {
             get
             {
-                var size = !(parentTransform is RectTransform) && GetComponent<Canvas>() != null
+                var size = GetComponent<Canvas>() != null && (parentTransform == null || parentTransform.GetComponentInParent<Canvas>() == null)
                     ? new Vector2(Screen.width, Screen.height)
                     : Vector2.Scale(ParentSize, anchorMax - anchorMin) + sizeDelta;
                 return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
