@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine (Animator and animation assets): Play sets the state and its
 // normalized time, which then grows with the frame time over a short placeholder length;
-// parameters are stored. Not Unity's source.
+// parameters are stored; each state plays the clip named like it. Not Unity's source.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -52,6 +52,7 @@ namespace UnityEngine
         internal const float PlaceholderLength = 0.25f;
 
         [SerializeField] private RuntimeAnimatorController m_Controller;
+        private static readonly Dictionary<int, string> stateNames = new Dictionary<int, string>();
         private readonly Dictionary<int, object> parameters = new Dictionary<int, object>();
         private AnimatorStateInfo state;
 
@@ -74,6 +75,7 @@ namespace UnityEngine
             {
                 uint hash = 2166136261;
                 foreach (var c in name) hash = (hash ^ c) * 16777619;
+                stateNames[(int)hash] = name;
                 return (int)hash;
             }
         }
@@ -87,6 +89,20 @@ namespace UnityEngine
         }
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => state;
+
+        /// <summary>
+        /// Stand-in only: the clip the current state plays, the clip named like the state's last
+        /// part, or the clip an override controller puts in that one's place.
+        /// </summary>
+        public AnimationClip clip
+        {
+            get
+            {
+                if (!stateNames.TryGetValue(state.fullPathHash, out var path)) return null;
+                var clipName = path.Substring(path.LastIndexOf('.') + 1);
+                return (runtimeAnimatorController as AnimatorOverrideController)?[clipName] ?? new AnimationClip { name = clipName };
+            }
+        }
 
         public void SetBool(int id, bool value) => parameters[id] = value;
 

@@ -89,8 +89,9 @@ namespace RenmeTra.Data.Localize
 
         private void Awake() {
             // Subscribes in Awake, so an object that has never been active does not receive
-            // language changes.
+            // language changes; the text shows the current language from the start.
             AddEvents();
+            OnChangeLanguage();
         }
 
         /// <summary>

@@ -26,15 +26,15 @@ namespace Milarel.Components.Common.Animation
         /// <param name="targetAnimator">置き換え対象のアニメータ</param>
         public virtual void AcceptAnimator (Animator targetAnimator)
         {
-            // Wraps the animator's controller, but the wrapper is not assigned to the animator
-            // here, so clip changes through it affect the animator only after something else
-            // assigns it.
+            // Wraps the animator's controller, and the animator plays through the wrapper, so clip
+            // changes through it reach the animator.
             var targetOverrideController = new AnimatorOverrideController () {
                 runtimeAnimatorController = targetAnimator.runtimeAnimatorController
             };
 
             changeTargetAnimator = targetAnimator;
             overrideController = targetOverrideController;
+            changeTargetAnimator.runtimeAnimatorController = overrideController;
         }
 
         /// <summary>
