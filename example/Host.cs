@@ -37,6 +37,9 @@ public class Host
     /// <summary>Frames keep to the clock; a test may run them at full speed once nothing waits on the network.</summary>
     public bool RealTime { get; set; } = true;
 
+    /// <summary>The time each command lets the game run after it.</summary>
+    public float CommandSeconds { get; set; } = 0.5f;
+
     /// <summary>Runs frames for the given time, as fast as the clock allows.</summary>
     public void Wait(float seconds)
     {
@@ -111,7 +114,7 @@ public class Host
                 Console.WriteLine("unknown command: " + words[0]);
                 return true;
         }
-        Wait(0.5f);
+        Wait(CommandSeconds);
         return true;
     }
 

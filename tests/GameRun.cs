@@ -105,12 +105,12 @@ public sealed class GameRun : IDisposable
     public string Output => output.ToString();
 
     /// <summary>Runs frames until the condition holds, up to the time given.</summary>
-    public bool WaitFor(Func<bool> condition, float seconds = 5f)
+    public bool WaitFor(Func<bool> condition, float seconds = 5f, float step = 0.1f)
     {
-        for (float waited = 0; waited < seconds; waited += 0.1f)
+        for (float waited = 0; waited < seconds; waited += step)
         {
             if (condition()) return true;
-            Host.Wait(0.1f);
+            Host.Wait(step);
         }
         return condition();
     }

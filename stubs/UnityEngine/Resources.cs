@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine (Resources and the art and sound asset classes): an object is built
-// from <ResourcesFolder>/<path>.json, its serialized fields (see Serializer.Build); art and sound
-// load as blank placeholders named after their path. Not Unity's source.
+// from <ResourcesFolder>/<path>.json, its serialized fields (see Serializer.Build), as the class
+// its "$type" names, else the class named like the file when that fits the type asked for; art and
+// sound load as blank placeholders named after their path. Not Unity's source.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -33,7 +34,7 @@ namespace UnityEngine
                 var file = Path.Combine(ResourcesFolder, path + ".json");
                 if (!File.Exists(file)) return null;
                 var json = JObject.Parse(File.ReadAllText(file));
-                var named = Serializer.FindType(assetName);
+                var named = Serializer.FindType(json.TryGetValue("$type", out var typeName) ? (string)typeName : assetName);
                 var actual = named != null && type.IsAssignableFrom(named) ? named : type;
                 built = Serializer.Build(actual, json, assetName);
             }
