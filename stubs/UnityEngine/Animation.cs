@@ -36,7 +36,6 @@ namespace UnityEngine
     public struct AnimatorStateInfo
     {
         public int fullPathHash { get; internal set; }
-        public int shortNameHash { get; internal set; }
         public float normalizedTime { get; internal set; }
         public float length => Animator.PlaceholderLength;
     }
@@ -85,7 +84,7 @@ namespace UnityEngine
 
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = 0f)
         {
-            state = new AnimatorStateInfo { fullPathHash = stateNameHash, shortNameHash = stateNameHash, normalizedTime = normalizedTime };
+            state = new AnimatorStateInfo { fullPathHash = stateNameHash, normalizedTime = normalizedTime };
         }
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => state;
@@ -108,9 +107,6 @@ namespace UnityEngine
 
         public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
 
-        public bool GetBool(int id) => parameters.TryGetValue(id, out var value) && (bool)value;
-
-        public bool GetBool(string name) => GetBool(StringToHash(name));
 
         public void Update(float deltaTime)
         {

@@ -24,8 +24,6 @@ namespace UnityEngine
             stack.Push(routine);
         }
 
-        internal bool Holds(IEnumerator routine) => stack.Contains(routine);
-
         internal void Wait(object instruction)
         {
             waitingFor = instruction;

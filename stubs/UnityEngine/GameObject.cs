@@ -60,8 +60,6 @@ namespace UnityEngine
             Engine.ApplyActivation(before);
         }
 
-        public bool CompareTag(string other) => tag == other;
-
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
         public Component AddComponent(Type componentType)
@@ -133,12 +131,6 @@ namespace UnityEngine
 
         public Transform transform => gameObjectRef.transform;
 
-        public string tag
-        {
-            get => gameObject.tag;
-            set => gameObject.tag = value;
-        }
-
         public T GetComponent<T>() => gameObject.GetComponent<T>();
 
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
@@ -150,8 +142,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
 
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
-
-        public bool CompareTag(string other) => gameObject.CompareTag(other);
     }
 
     public class Behaviour : Component
@@ -185,18 +175,6 @@ namespace UnityEngine
             coroutines.Add(coroutine);
             Engine.StepCoroutine(coroutine, true);
             return coroutine;
-        }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine == null) return;
-            routine.done = true;
-            coroutines.Remove(routine);
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (var coroutine in coroutines.Where(c => c.Holds(routine)).ToList()) StopCoroutine(coroutine);
         }
 
         public void StopAllCoroutines()

@@ -105,8 +105,6 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
 
         public void SetFloat(string name, float value) => floats[name] = value;
-
-        public float GetFloat(string name) => floats.TryGetValue(name, out var value) ? value : 0f;
     }
 
     public class Mesh : Object

@@ -82,8 +82,6 @@ namespace UnityEngine
         /// <summary>The save folder; the host sets it.</summary>
         public static string persistentDataPath { get; set; } = Path.Combine(Path.GetTempPath(), "unity-stand-in");
 
-        public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
-
         /// <summary>Raised by Quit; the host ends the program on it.</summary>
         public static event Action quitting;
 

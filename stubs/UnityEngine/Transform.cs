@@ -25,8 +25,6 @@ namespace UnityEngine
 
         public int childCount => children.Count;
 
-        public Transform GetChild(int index) => children[index];
-
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public virtual Vector3 localPosition
@@ -94,8 +92,6 @@ namespace UnityEngine
 
         private static float Divide(float value, float by) => by == 0f ? 0f : value / by;
 
-        public void Translate(Vector3 translation) => localPosition += translation;
-
         public void SetParent(Transform newParent) => SetParent(newParent, true);
 
         public void SetParent(Transform newParent, bool worldPositionStays)
@@ -118,19 +114,6 @@ namespace UnityEngine
             Engine.ApplyActivation(before);
         }
 
-        public int GetSiblingIndex() => parentTransform == null ? 0 : parentTransform.children.IndexOf(this);
-
-        public void SetSiblingIndex(int index)
-        {
-            if (parentTransform == null) return;
-            parentTransform.children.Remove(this);
-            parentTransform.children.Insert(Math.Max(0, Math.Min(index, parentTransform.children.Count)), this);
-        }
-
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-
         public Transform Find(string path)
         {
             var node = this;
@@ -140,15 +123,6 @@ namespace UnityEngine
                 if (node == null) return null;
             }
             return node;
-        }
-
-        public bool IsChildOf(Transform other)
-        {
-            for (var t = this; t != null; t = t.parentTransform)
-            {
-                if (t == other) return true;
-            }
-            return false;
         }
 
         /// <summary>Unity turns a Transform into a RectTransform when one is added.</summary>

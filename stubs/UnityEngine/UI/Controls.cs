@@ -84,7 +84,7 @@ namespace UnityEngine.UI
         }
     }
 
-    public class ScrollRect : UIBehaviour, IBeginDragHandler, IDragHandler, IEndDragHandler, IScrollHandler
+    public class ScrollRect : UIBehaviour, IDragHandler, IScrollHandler
     {
         [Serializable]
         public class ScrollRectEvent : UnityEvent<Vector2>
@@ -149,10 +149,6 @@ namespace UnityEngine.UI
         {
         }
 
-        public virtual void OnBeginDrag(PointerEventData eventData)
-        {
-        }
-
         /// <summary>Moves the content by the drag along the allowed axes.</summary>
         public virtual void OnDrag(PointerEventData eventData)
         {
@@ -160,10 +156,6 @@ namespace UnityEngine.UI
             var delta = new Vector2(horizontal ? eventData.delta.x : 0f, vertical ? eventData.delta.y : 0f);
             content.anchoredPosition += delta;
             m_OnValueChanged.Invoke(content.anchoredPosition);
-        }
-
-        public virtual void OnEndDrag(PointerEventData eventData)
-        {
         }
 
         public virtual void OnScroll(PointerEventData eventData)

@@ -11,7 +11,6 @@ namespace UnityEngine.UI
     {
         public Vector3 position;
         public Vector3 normal;
-        public Vector4 tangent;
         public Color32 color;
         public Vector2 uv0;
         public Vector2 uv1;
@@ -25,8 +24,6 @@ namespace UnityEngine.UI
         private readonly List<int> indices = new List<int>();
 
         public int currentVertCount => vertices.Count;
-
-        public int currentIndexCount => indices.Count;
 
         public void Clear()
         {
@@ -67,10 +64,6 @@ namespace UnityEngine.UI
             stream.Clear();
             stream.AddRange(indices.Select(i => vertices[i]));
         }
-
-        public void PopulateUIVertex(ref UIVertex vertex, int i) => vertex = vertices[i];
-
-        public void SetUIVertex(UIVertex vertex, int i) => vertices[i] = vertex;
 
         public void FillMesh(Mesh mesh)
         {
@@ -131,10 +124,6 @@ namespace UnityEngine.UI
         public virtual void SetVerticesDirty() => verticesDirty = true;
 
         public virtual void SetAllDirty() => SetVerticesDirty();
-
-        public virtual void SetMaterialDirty()
-        {
-        }
 
         protected override void OnEnable() => SetAllDirty();
 
