@@ -258,6 +258,14 @@ namespace Milarel.Scene.StopwatchScene
                     this.scene.stopwatchUi.Closed();
                 }
 
+                // A first-time player has no stopwatch record; an empty one is made, as the
+                // marathon detail scene makes its record.
+                if (this.scene.MilarelGameFacilitator.userScoreData.StopWatchScore == null)
+                {
+                    this.scene.MilarelGameFacilitator.userScoreData.StopWatchScore = new LocalSaveData.Data.UserScore.StopWatchScoreData();
+                    this.scene.MilarelGameFacilitator.userScoreData.StopWatchScore.OnLoaded();
+                }
+
                 // Resets the time and shows the text in full, because a previous run may have left
                 // it faded out.
                 this.scene.currentTimeSeconds = 0;
