@@ -56,8 +56,30 @@ namespace UnityEngine
                 var property = base.CreateProperty(member, memberSerialization);
                 property.Readable = true;
                 property.Writable = true;
+                if (!property.PropertyType.IsValueType && property.PropertyType != typeof(string))
+                {
+                    property.ValueProvider = new EmptyWhenNull(property.ValueProvider, property.PropertyType);
+                }
                 return property;
             }
+        }
+
+        /// <summary>Unity writes a null class, list or array field as an empty one.</summary>
+        private class EmptyWhenNull : IValueProvider
+        {
+            private readonly IValueProvider inner;
+            private readonly Type type;
+
+            public EmptyWhenNull(IValueProvider inner, Type type)
+            {
+                this.inner = inner;
+                this.type = type;
+            }
+
+            public object GetValue(object target) =>
+                inner.GetValue(target) ?? (type.IsArray ? Array.CreateInstance(type.GetElementType(), 0) : Serializer.Create(type));
+
+            public void SetValue(object target, object value) => inner.SetValue(target, value);
         }
     }
 
@@ -195,7 +217,7 @@ namespace UnityEngine
             return created;
         }
 
-        private static object Create(Type type)
+        internal static object Create(Type type)
         {
             if (type.IsValueType) return Activator.CreateInstance(type);
             return type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
