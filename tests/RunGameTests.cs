@@ -120,7 +120,7 @@ public class RunGameTests
         Engine.SceneObjects().Where(o => o.GetComponent<StagePartsInStageSelectCell>() != null && o.transform.parent.localScale.x > 0
             && o.transform.Find("content").gameObject.activeSelf).ToArray();
 
-    private static string[] StageNames() => Slots().Select(o => o.transform.Find("stageText").GetComponent<ImageNumber>().text).ToArray();
+    private static string[] StageNames() => Slots().Select(o => o.transform.Find("content/stageText").GetComponent<ImageNumber>().text).ToArray();
 
     [Fact]
     public void StageSelectListsTheCoursesWithTheirScoresAndOpensTheDetailWithThePreview()
@@ -129,7 +129,9 @@ public class RunGameTests
         {
             Go(run, "tap trialButton", "StageSelectScene", "Idle");
             Assert.Equal(new[] { "1-1", "1-2", "1-3" }, StageNames());
-            var cleared = Slots().Where(o => o.transform.Find("clearedImage").gameObject.activeSelf).Select(o => o.name).ToArray();
+            // Every slot of a shown cell counts, the empty ones too: their mark lies under their hidden content.
+            var cleared = Engine.SceneObjects().Where(o => o.GetComponent<StagePartsInStageSelectCell>() != null && o.transform.parent.localScale.x > 0
+                && o.transform.Find("content/clearedImage").gameObject.activeInHierarchy).Select(o => o.name).ToArray();
             Assert.Equal(new[] { "stage2" }, cleared);
 
             Go(run, "tap stage2", "StageSelectScene", "StageDetail");
@@ -273,6 +275,10 @@ public class RunGameTests
             Assert.False(detail.transform.Find("clearedImage").gameObject.activeSelf);
 
             Go(run, "tap playButton", "RunScene", "Running");
+            // An attempt left by pause and Retry counts toward the time, but not as a death.
+            run.Host.Execute("wait 4");
+            Go(run, "tap pauseButton", "RunScene", "Pause");
+            Go(run, "tap retryButton", "RunScene", "Running");
             foreach (var stage in new[] { "Marathon01", "Marathon02" })
             {
                 Assert.True(run.WaitFor(() => InState(run, "RunScene", "Running")));
@@ -284,7 +290,7 @@ public class RunGameTests
             Assert.True(run.WaitFor(() => InState(run, "MarathonDetailScene", "Idle")));
             var record = SaveData.Load<UserScore>().MarathonScore;
             Assert.True(record.Cleared);
-            Assert.InRange(record.BestTime, 0.5f, 4f);
+            Assert.InRange(record.BestTime, 4.5f, 8f);
             Assert.Equal(0, record.DeadCount);
             detail = Shown<Milarel.UI.StopwatchScene.MarathonDetailUi>();
             Assert.StartsWith(record.BestTime.ToString("n2"), Number(detail, "bestTimeText"));

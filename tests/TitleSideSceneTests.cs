@@ -61,7 +61,11 @@ public class TitleSideSceneTests
         using (var run = Start())
         {
             dataPath = run.DataPath;
+            // A fresh start plays at the audio manager's full volume.
+            Assert.True(run.WaitFor(() => Playing(true).volume > 0.999f));
             Go(run, "tap configButton", () => State<ConfigScene>() == "Idle");
+            Assert.Equal(100f, Named<Slider>("bgmVolumeSlider").value);
+            Assert.Equal(100f, Named<Slider>("seVolumeSlider").value);
             run.Host.Execute("slide bgmVolumeSlider 40");
             Assert.Equal(0.4f, Playing(true).volume, 3);
             Assert.Equal("40", Named<ImageNumber>("bgmVolumeImageNumber").text);

@@ -243,7 +243,8 @@ namespace UnityEngine
         /// component its object with the keys "$children" (child objects, each with "$type"),
         /// "$components" (more components on the same object), "$name", "$layer", "$active",
         /// "$position", "$scale". A field of an Object type takes a resource path (a string) or an inline
-        /// object; a component field left out gets a blank child carrying that component. Every
+        /// object, placed under the part that its "$parent" names (a path from the object, to a part
+        /// built before it); a component field left out gets a blank child carrying that component. Every
         /// object it makes has a RectTransform, which places a world object as a Transform does.
         /// </summary>
         public static Object Build(Type type, JObject json, string assetName)
@@ -357,6 +358,7 @@ namespace UnityEngine
                 if (token.Type == JTokenType.String) return Resources.Load((string)token, type);
                 var json = (JObject)token;
                 var actual = json.TryGetValue("$type", out var typeName) ? FindType((string)typeName) : type;
+                if (owner != null && json.TryGetValue("$parent", out var parent)) owner = owner.transform.Find((string)parent).gameObject;
                 if (owner != null && typeof(Component).IsAssignableFrom(actual)) return BuildChild(owner, actual, json, name, building);
                 if (owner != null && actual == typeof(GameObject)) return BuildChild(owner, typeof(RectTransform), json, name, building).gameObject;
                 return Build(actual, json, name);

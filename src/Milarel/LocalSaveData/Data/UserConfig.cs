@@ -8,10 +8,10 @@ namespace Milarel.LocalSaveData.Data
     public class UserConfig : SaveData
     {
         [SerializeField]
-        private float bgmVolume;
+        private float bgmVolume = 1f;
 
         [SerializeField]
-        private float seVolume;
+        private float seVolume = 1f;
 
         public float BgmVolume
         {

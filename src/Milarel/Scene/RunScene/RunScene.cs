@@ -459,6 +459,11 @@ namespace Milarel.Scene.RunScene
                         break;
                     case PauseDialogUi.ButtonTypes.Retry:
                         this.scene.PlaySe(this.scene.Sounds.Ok);
+                        // An abandoned marathon attempt counts toward its time as a failed one does.
+                        if (this.scene.PlayMode == PlayModes.Marathon)
+                        {
+                            this.scene.marathonSeconds += this.scene.runningSeconds;
+                        }
                         this.scene.SendEvent("Retry", null);
                         break;
                     case PauseDialogUi.ButtonTypes.Finish:
