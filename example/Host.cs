@@ -20,11 +20,14 @@ public class Host
     private const float FrameSeconds = 1f / 60f;
     private readonly Dictionary<SceneBase, string> states = new Dictionary<SceneBase, string>();
     private SceneBase mainScene;
+    private bool quitting;
 
     /// <summary>Starts the game; initialScene, when given, replaces the settings' initial scene.</summary>
     public Host(string initialScene = null)
     {
         Engine.Reset();
+        // The game's Quit ends the program, as it ends Unity's player.
+        Application.quitting += () => quitting = true;
         var settings = Resources.Load<MilarelGameFacilitator>("MilarelGameFacilitator");
         // Measuring makes the game log each state as it ends, so every state change is printed.
         JsonUtility.FromJsonOverwrite("{\"measureStatePerformance\":true}", settings);
@@ -69,7 +72,7 @@ public class Host
         }
     }
 
-    /// <summary>Runs one command; false for quit.</summary>
+    /// <summary>Runs one command; false for quit, or once the game has quit.</summary>
     public bool Execute(string line)
     {
         var words = line.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -115,7 +118,7 @@ public class Host
                 return true;
         }
         Wait(CommandSeconds);
-        return true;
+        return !quitting;
     }
 
     /// <summary>

@@ -95,10 +95,7 @@ public class RunGameTests
             Go(run, "tap marathonButton", "MarathonDetailScene", "Idle");
             Go(run, "key Escape", "TitleScene", "Idle");
 
-            var quit = false;
-            Application.quitting += () => quit = true;
-            run.Host.Execute("key Escape");
-            Assert.True(quit);
+            Assert.False(run.Host.Execute("key Escape"));
         }
 
         using (var run = Title(score =>

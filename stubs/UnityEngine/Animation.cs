@@ -13,16 +13,36 @@ namespace UnityEngine
     {
     }
 
+    /// <summary>Its controller and overrides are serialized fields, so that Instantiate copies them.</summary>
     public class AnimatorOverrideController : RuntimeAnimatorController
     {
-        private readonly Dictionary<string, AnimationClip> overrides = new Dictionary<string, AnimationClip>();
+        [SerializeField] private RuntimeAnimatorController m_Controller;
+        [SerializeField] private List<string> m_OriginalClipNames = new List<string>();
+        [SerializeField] private List<AnimationClip> m_OverrideClips = new List<AnimationClip>();
 
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+        public RuntimeAnimatorController runtimeAnimatorController
+        {
+            get => m_Controller;
+            set => m_Controller = value;
+        }
 
         public AnimationClip this[string name]
         {
-            get => overrides.TryGetValue(name, out var clip) ? clip : null;
-            set => overrides[name] = value;
+            get
+            {
+                var index = m_OriginalClipNames.IndexOf(name);
+                return index < 0 ? null : m_OverrideClips[index];
+            }
+            set
+            {
+                var index = m_OriginalClipNames.IndexOf(name);
+                if (index >= 0) m_OverrideClips[index] = value;
+                else
+                {
+                    m_OriginalClipNames.Add(name);
+                    m_OverrideClips.Add(value);
+                }
+            }
         }
     }
 

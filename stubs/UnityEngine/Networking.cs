@@ -21,6 +21,8 @@ namespace UnityEngine.Networking
         private long contentLength = -1;
         private long received;
         private volatile bool done;
+        private HttpWebRequest transfer;
+        private bool disposed;
 
         public UnityWebRequest(string url, string method)
         {
@@ -78,6 +80,11 @@ namespace UnityEngine.Networking
                 request.Method = method;
                 request.Proxy = null;
                 request.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
+                lock (gate)
+                {
+                    transfer = request;
+                    if (disposed) request.Abort();
+                }
                 foreach (var header in requestHeaders) request.Headers[header.Key] = header.Value;
                 if (uploadHandler != null)
                 {
@@ -124,8 +131,14 @@ namespace UnityEngine.Networking
             done = true;
         }
 
+        /// <summary>Stops the transfer, as Unity's does, so that a request left running frees its connection.</summary>
         public void Dispose()
         {
+            lock (gate)
+            {
+                disposed = true;
+                transfer?.Abort();
+            }
         }
     }
 
