@@ -6,6 +6,8 @@ using System.Security.Cryptography;
 using Milarel.Common.Resource;
 using Milarel.LocalSaveData;
 using Milarel.LocalSaveData.Data;
+using RenmeTra.ResourceLoader;
+using RenmeTra.ResourceLoader.Resource;
 using RenmeTra.SceneFsm;
 using RenmeTra.Security;
 using UnityEngine;
@@ -13,7 +15,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-/// <summary>The framework parts that need no running frame loop.</summary>
+/// <summary>The framework parts, used without the game's scenes.</summary>
 public class FrameworkTests
 {
     [Fact]
@@ -80,6 +82,47 @@ public class FrameworkTests
         Assert.Equal(-7.5, Xor.Mask(Xor.Mask(-7.5, seed), seed));
         Assert.Equal(99, Xor.Mask(Xor.Mask(99, seed), seed));
         Assert.Equal(ulong.MaxValue, Xor.Mask(Xor.Mask(ulong.MaxValue, seed), seed));
+    }
+
+    [Fact]
+    public void XorMaskingABoolTwiceRestoresItWhateverTheSeed()
+    {
+        foreach (var seed in new[] { Xor.CreateRandomSeed(5), 0x12L, 0x13L })
+        {
+            Assert.True(Xor.Mask(Xor.Mask(true, seed), seed));
+            Assert.False(Xor.Mask(Xor.Mask(false, seed), seed));
+        }
+        Assert.NotEqual(Xor.Mask(true, 0x12L), Xor.Mask(true, 0x13L));
+    }
+
+    [Fact]
+    public void UnloadingABundleFreesItAndTheDependenciesOnlyItNeeded()
+    {
+        Engine.Reset();
+        AssetBundleResources.Dispose();
+        Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "bundles-" + Guid.NewGuid().ToString("N"));
+        var storage = Directory.CreateDirectory(Path.Combine(Application.persistentDataPath, "Assetbundles")).FullName;
+        foreach (var name in new[] { "soundpack", "sharedtables", "storedpack" })
+        {
+            File.WriteAllText(Path.Combine(storage, name), "{assets:[{name:'fanfare',type:'AudioClip'}]}");
+        }
+        var manifest = AssetBundle.LoadFromMemory(System.Text.Encoding.UTF8.GetBytes(
+            "{assets:[{name:'manifest',type:'AssetBundleManifest',fields:{bundles:[{name:'soundpack',dependencies:['sharedtables']}]}}]}"));
+        var bundleLoader = new AssetBundleLoader(null, manifest.LoadAsset<AssetBundleManifest>("manifest"));
+        var loader = new GameObject("loader").AddComponent<ResourceLoader>();
+        loader.AcceptAssetBundleLoader(bundleLoader);
+        var loaded = 0;
+        foreach (var bundle in new[] { "soundpack", "sharedtables", "storedpack" })
+        {
+            loader.Load<AudioClip>("assetbundle://" + bundle + "/fanfare", (assets, data) => loaded += assets.Length);
+        }
+        Engine.Run(0.5f);
+        Assert.Equal(3, loaded);
+
+        bundleLoader.Unload("storedpack");
+        Assert.Equal(new[] { "sharedtables", "soundpack" }, AssetBundleResources.GetAllLoadedAssetBundleResource().Select(r => r.AssetBundleName).OrderBy(n => n));
+        bundleLoader.UnloadByAssetBundleName("soundpack");
+        Assert.Empty(AssetBundleResources.GetAllLoadedAssetBundleResource());
     }
 
     [Fact]

@@ -27,10 +27,10 @@ namespace RenmeTra.Security
 
         public static bool Mask(bool v, long seed)
         {
-            // Only the low byte of the seed takes part; a seed whose low byte is even masks false
-            // as 0 and true as 1.
-            var i = (v ? 0x1 : 0x0) ^ (byte) seed;
-            return (sbyte) i != 0;
+            // A bool holds one bit, so only the seed's lowest bit takes part: an odd seed flips the
+            // value, an even one keeps it.
+            var i = (v ? 0x1 : 0x0) ^ (seed & 0x1);
+            return i != 0;
         }
 
         public static unsafe float Mask(float v, long seed)

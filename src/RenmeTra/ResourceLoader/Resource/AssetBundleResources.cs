@@ -70,17 +70,18 @@ namespace RenmeTra.ResourceLoader.Resource
       }
 
       // 他に依存されているアセットバンドルに、アンロードに指定されたアセットバンドル名を削除する。
-      assetBundleResources.ForEach(bundleResource =>
+      // A copy is walked, since the recursive Unload changes the list.
+      assetBundleResources.ToList().ForEach(bundleResource =>
       {
         if (bundleResource.ChildAssetBundlePaths.Contains(assetBundleName))
         {
           bundleResource.ChildAssetBundlePaths.Remove(assetBundleName);
-        }
 
-        // ほかに依存してるAssetBundleがなくなった場合はアンロードする
-        if (bundleResource.ChildAssetBundlePaths.Count <= 0)
-        {
-          Unload(bundleResource.AssetBundleName, unloadAllLoadedObject);
+          // ほかに依存してるAssetBundleがなくなった場合はアンロードする
+          if (bundleResource.ChildAssetBundlePaths.Count <= 0)
+          {
+            Unload(bundleResource.AssetBundleName, unloadAllLoadedObject);
+          }
         }
       });
       CleanUpAssetBundleResources();
