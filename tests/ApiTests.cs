@@ -182,6 +182,31 @@ public class ApiTests : IClassFixture<AppServer>
     }
 
     [Fact]
+    public void TheManagerRefusesTheCallOnItsWaySendsTheNextAfterACancelAndACancelledCallAgain()
+    {
+        using (var run = new GameRun())
+        using (Answering("{\"jsonrpc\":2,\"id\":0,\"error\":{\"code\":0},\"timestamp\":1700000000}", out var url))
+        {
+            Scene(run, "GetAccountApi");
+            var manager = MilarelApiManager.GetInstance();
+            var answered = new List<string>();
+            CallApi first = new CallApi { To = url }, second = new CallApi(), cancelled = new CallApi();
+            manager.Request(first, api => answered.Add("first"));
+            manager.Request(first, api => answered.Add("first again"));
+            Assert.True(run.Logged("Already Requesting Api"));
+            // The first call's answer, still on its way, does not end the second call early.
+            manager.CancelAllRequest();
+            manager.Request(second, api => answered.Add("second " + second.Response.ResponseCode));
+            manager.Request(cancelled, api => answered.Add("cancelled"));
+            manager.CancelRequest(cancelled);
+            Assert.True(run.WaitFor(() => answered.Count == 1));
+            manager.Request(cancelled, api => answered.Add("cancelled again"));
+            Assert.True(run.WaitFor(() => answered.Count == 2));
+            Assert.Equal(new[] { "second 200", "cancelled again" }, answered);
+        }
+    }
+
+    [Fact]
     public void APositiveCodeGoesToAHandlingStateAndOtherwiseToTheCallback()
     {
         using (var run = new GameRun())

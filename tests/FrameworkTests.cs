@@ -1,16 +1,21 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
+using System.Threading;
+using Milarel.Common;
 using Milarel.Common.Resource;
 using Milarel.LocalSaveData;
 using Milarel.LocalSaveData.Data;
 using RenmeTra.ResourceLoader;
 using RenmeTra.ResourceLoader.Resource;
+using RenmeTra.ResourceLoader.Storage;
 using RenmeTra.SceneFsm;
 using RenmeTra.Security;
 using UnityEngine;
+using UnityEngine.Networking;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -34,6 +39,10 @@ public class FrameworkTests
 
         var file = Directory.GetFiles(Path.Combine(Application.persistentDataPath, "LocalStorage")).Single();
         Assert.DoesNotContain("bestTimeInTrial", File.ReadAllText(file));
+        // An old copy left by an interrupted save does not stop the next one.
+        File.WriteAllText(file + ".old", "left over");
+        score.Save();
+        Assert.False(File.Exists(file + ".old"));
 
         var loaded = SaveData.Load<UserScore>();
         Assert.Single(loaded.Scores);
@@ -123,6 +132,78 @@ public class FrameworkTests
         Assert.Equal(new[] { "sharedtables", "soundpack" }, AssetBundleResources.GetAllLoadedAssetBundleResource().Select(r => r.AssetBundleName).OrderBy(n => n));
         bundleLoader.UnloadByAssetBundleName("soundpack");
         Assert.Empty(AssetBundleResources.GetAllLoadedAssetBundleResource());
+    }
+
+    [Fact]
+    public void CancellingOrDisposingTheLoaderEndsTheWaitForItsLoads()
+    {
+        Engine.Reset();
+        AssetBundleResources.Dispose();
+        Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "bundles-" + Guid.NewGuid().ToString("N"));
+        var storage = Directory.CreateDirectory(Path.Combine(Application.persistentDataPath, "Assetbundles")).FullName;
+        File.WriteAllText(Path.Combine(storage, "soundpack"), "{assets:[{name:'fanfare',type:'AudioClip'}]}");
+        var manifest = AssetBundle.LoadFromMemory(System.Text.Encoding.UTF8.GetBytes("{assets:[{name:'manifest',type:'AssetBundleManifest',fields:{bundles:[]}}]}"));
+        var loader = new GameObject("loader").AddComponent<ResourceLoader>();
+        loader.AcceptAssetBundleLoader(new AssetBundleLoader(null, manifest.LoadAsset<AssetBundleManifest>("manifest")));
+
+        var queued = new ResourceLoadCompleteYieldInstruction();
+        queued.AcceptLoadingInfo(loader.Load<AudioClip>("assetbundle://soundpack/fanfare", null));
+        loader.CancelLoadAll();
+        Assert.False(queued.keepWaiting);
+
+        var loading = new ResourceLoadCompleteYieldInstruction();
+        loading.AcceptLoadingInfo(loader.Load<AudioClip>("assetbundle://soundpack/fanfare", null));
+        Engine.Frame(0.02f);
+        Assert.True(loading.keepWaiting);
+        loader.Dispose();
+        Assert.False(loading.keepWaiting);
+    }
+
+    [Fact]
+    public void StreamedDownloadsHandOnTheBytesReceivedAndReleaseTheirFile()
+    {
+        Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "bundles-" + Guid.NewGuid().ToString("N"));
+        BundleServer.Instance.Start();
+        byte[] received = null;
+        var handler = new AssetbundleDownloadToMemoryHandler("commonassets", new byte[4], (name, bytes) => received = bytes);
+        Assert.False(Download("http://" + Environment.GetEnvironmentVariable("ASSETBUNDLE_HOST") + "/assetbundle/commonassets", handler));
+        Assert.Equal("{\"assets\": []}\n", System.Text.Encoding.UTF8.GetString(received));
+
+        // A download that fails leaves its file closed, so it can be written again.
+        var files = new AssetBundleFileStorage();
+        Assert.True(Download("http://127.0.0.1:" + AppServer.FreePort() + "/commonassets", files.CreateStreamDownloadHundler("commonassets", 4)));
+        File.Open(files.AssetbundleFilePath("commonassets"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+    }
+
+    /// <summary>Runs a download through the handler to its end, then disposes the request; true on a network error.</summary>
+    private static bool Download(string url, DownloadHandlerScript handler)
+    {
+        using (var request = UnityWebRequest.Get(url))
+        {
+            request.downloadHandler = handler;
+            request.SendWebRequest();
+            while (!request.isDone) Thread.Sleep(10);
+            return request.isNetworkError;
+        }
+    }
+
+    [Fact]
+    public void AWaitsCallbackMayCancelAnotherWait()
+    {
+        Engine.Reset();
+        var state = new MilarelSceneStateBase();
+        var done = new List<string>();
+        state.Wait(5f, () => done.Add("later"), "later");
+        state.Wait(0.5f, () =>
+        {
+            done.Add("first");
+            state.CancelWait("later");
+        });
+        Engine.Frame(1f);
+        state.OnUpdateFrame();
+        Engine.Frame(5f);
+        state.OnUpdateFrame();
+        Assert.Equal(new[] { "first" }, done);
     }
 
     [Fact]

@@ -210,6 +210,11 @@ public class RunGameTests
             Assert.True(InState(run, "RunScene", "Running"));
             Assert.True(run.WaitFor(() => InState(run, "RunScene", "Failure"), 1.5f));
             Assert.Equal(1, SaveData.Load<UserScore>().FindScore(3).DeadCountInTrial);
+
+            // Going back again while the stage select still loads does nothing.
+            run.Host.Facilitator.StartPreviousScene();
+            run.Host.Facilitator.StartPreviousScene();
+            Assert.True(run.WaitFor(() => InState(run, "StageSelectScene", "Idle")));
         }
     }
 

@@ -214,6 +214,11 @@ namespace RenmeTra
 			isMonitoringLogMessage = false;
 		}
 
+		private void OnDestroy()
+		{
+			StopMonitoringLogMessage();
+		}
+
 		private void LogMessageReceived(string logString, string stackTrace, LogType logType)
 		{
 			if (logType == LogType.Exception)
@@ -382,7 +387,9 @@ namespace RenmeTra
 
 		public virtual void StartPreviousScene()
         {
-			if(CanStartPreviousScene())
+			// While the next main scene is still loading there is no scene to leave, and going back
+			// does nothing.
+			if(CanStartPreviousScene() && CurrentMainScene != null)
             {
 				var prevSceneHistory = sceneHistory.Pop();
 				// Stops the scene being left from being pushed again, so going back does not leave

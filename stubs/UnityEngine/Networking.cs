@@ -131,7 +131,7 @@ namespace UnityEngine.Networking
             done = true;
         }
 
-        /// <summary>Stops the transfer, as Unity's does, so that a request left running frees its connection.</summary>
+        /// <summary>Stops the transfer, as Unity's does, so that a request left running frees its connection, and disposes the download handler.</summary>
         public void Dispose()
         {
             lock (gate)
@@ -139,6 +139,7 @@ namespace UnityEngine.Networking
                 disposed = true;
                 transfer?.Abort();
             }
+            downloadHandler?.Dispose();
         }
     }
 
@@ -182,7 +183,7 @@ namespace UnityEngine.Networking
         {
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
         }
     }

@@ -94,6 +94,15 @@ namespace UnityEngine
             this.shader = shader;
         }
 
+        /// <summary>A copy of the source's shader and values.</summary>
+        public Material(Material source)
+        {
+            shader = source.shader;
+            mainTexture = source.mainTexture;
+            color = source.color;
+            floats = new Dictionary<string, float>(source.floats);
+        }
+
         private Material()
         {
         }

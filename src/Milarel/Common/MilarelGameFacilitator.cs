@@ -268,7 +268,7 @@ namespace Milarel.Common {
 			private void OnCompleteApiRequest(IApi api) {
 				if (onCompleteRequestCallback != null) {
 					Action<IApi> action = apiCallbacks.ContainsKey(api) ? apiCallbacks[api] : null;
-					if (action != null) {
+					if (apiCallbacks.ContainsKey(api)) {
 						apiCallbacks.Remove(api);
 					}
 					onCompleteRequestCallback(this, api, action);

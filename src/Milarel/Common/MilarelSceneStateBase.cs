@@ -77,17 +77,22 @@ namespace Milarel.Common {
 		}
 
 		/// <summary>
-		/// Walks backwards so that removing finished entries does not skip any; a callback that
-		/// adds a wait appends behind the index and is first counted on the next frame.
+		/// Walks a copy backwards, so that a callback that adds a wait does not have it counted
+		/// before the next frame, and one that cancels a wait does not shift the entries left.
 		/// </summary>
 		protected void UpdateWaitSec(float deltaTime) {
 			if (waitInfos.Any()) {
-				for (int index = waitInfos.Count - 1; 0 <= index; index--) {
-					waitInfos[index].CurrentWaitSec += deltaTime;
+				WaitInfo[] pendingInfos = waitInfos.ToArray();
+				for (int index = pendingInfos.Length - 1; 0 <= index; index--) {
+					// A wait cancelled by an earlier callback in this frame is skipped.
+					if (!waitInfos.Contains(pendingInfos[index])) {
+						continue;
+					}
+					pendingInfos[index].CurrentWaitSec += deltaTime;
 
-					if (waitInfos[index].CurrentWaitSec >= waitInfos[index].WaitSec) {
-						WaitInfo audioInfo = waitInfos[index];
-						waitInfos.RemoveAt(index);
+					if (pendingInfos[index].CurrentWaitSec >= pendingInfos[index].WaitSec) {
+						WaitInfo audioInfo = pendingInfos[index];
+						waitInfos.Remove(audioInfo);
 						if (audioInfo.CompleteWaitCallback != null) {
 							Action complete = audioInfo.CompleteWaitCallback;
 							complete();

@@ -89,8 +89,12 @@ namespace Milarel.Util
             // 同名のファイルが存在する場合は名前を変更する(リネームに失敗した古いファイルは消えちゃう)
             if (File.Exists(filePath))
             {
-                // File.Move fails if the target exists, so the current file is moved aside first;
-                // a leftover .old from an earlier failed save would make this throw.
+                // File.Move fails if the target exists, so the current file is moved aside first,
+                // after a leftover .old from an earlier interrupted save is deleted.
+                if (File.Exists(oldFilePath))
+                {
+                    File.Delete(oldFilePath);
+                }
                 File.Move(filePath, oldFilePath);
             }
 
@@ -154,10 +158,12 @@ namespace Milarel.Util
             }
 
             // FileInfo.Create truncates an existing file, so the stream holds only the new bytes.
-            var writeStream = writeFile.Create();
-            writeStream.Write(bytes, 0, bytes.Length);
-            writeStream.Flush();
-            writeStream.Close();
+            using (var writeStream = writeFile.Create())
+            {
+                writeStream.Write(bytes, 0, bytes.Length);
+                writeStream.Flush();
+                writeStream.Close();
+            }
         }
 
         /// <summary>
@@ -174,15 +180,18 @@ namespace Milarel.Util
                 return null;
             }
 
-            var loadStream = loadFile.OpenRead();
-            // The buffer is sized from the stream length, so it covers files up to int range only.
-            var loadBytes = new byte[loadStream.Length];
+            using (var loadStream = loadFile.OpenRead())
+            {
+                // The buffer is sized from the stream length, so it covers files up to int range
+                // only.
+                var loadBytes = new byte[loadStream.Length];
 
-            // 読み込み
-            loadStream.Read(loadBytes, 0, loadBytes.Length);
-            loadStream.Flush();
-            loadStream.Close();
-            return loadBytes;
+                // 読み込み
+                loadStream.Read(loadBytes, 0, loadBytes.Length);
+                loadStream.Flush();
+                loadStream.Close();
+                return loadBytes;
+            }
         }
 
         #endregion

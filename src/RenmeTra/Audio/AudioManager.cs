@@ -72,9 +72,9 @@ namespace RenmeTra.Audio
 
             if (bgms != null)
             {
-                // Index loop because a fade out finishing inside Update removes its Bgm from this
-                // list.
-                for (int i = 0; i < bgms.Count; i++)
+                // Backward index loop because a fade out finishing inside Update removes its Bgm
+                // from this list, which must not skip the next one.
+                for (int i = bgms.Count - 1; i >= 0; i--)
                 {
                     bgms[i].Update();
                 }
@@ -480,7 +480,8 @@ namespace RenmeTra.Audio
             else if (state == BgmStates.FadeOut)
             {
                 currentFadeOutTime += Time.unscaledDeltaTime;
-                normarizedVolumeForFade = Mathf.Lerp(1, 0, currentFadeOutTime / endFadeOutTime);
+                // Never above the level the fade out started from, such as a fade in's partial level.
+                normarizedVolumeForFade = Mathf.Min(normarizedVolumeForFade, Mathf.Lerp(1, 0, currentFadeOutTime / endFadeOutTime));
                 ApplyVolume();
                 if (normarizedVolumeForFade <= 0)
                 {

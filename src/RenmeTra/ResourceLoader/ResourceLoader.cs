@@ -82,6 +82,9 @@ namespace RenmeTra.ResourceLoader{
 
     private bool nowLoading;
 
+    /// <summary>The request whose coroutine is running, cancelled if Dispose stops it.</summary>
+    private LoadingInfo loadingInfo;
+
     public ResourceLoader() {}
 
     /// <summary>リソース読み込みクラスを取得するファイルローダーを設定する</summary>
@@ -129,15 +132,15 @@ namespace RenmeTra.ResourceLoader{
 
     /// <summary>キューに積んである読み込みを全てキャンセル</summary>
     public void CancelLoadAll(){
-      // Callbacks are cleared before the queue is emptied, so no dropped request can report back.
+      // Dropped requests are marked cancelled, so nothing waits on them, and their callbacks are
+      // cleared before the queue is emptied, so none can report back. A coroutine already running
+      // is not stopped here and clears the busy flag itself; Dispose stops it first.
       foreach (var queue in loadQue){
+        queue.Cancel();
         queue.FinalizeResource();
       }
 
       loadQue.Clear();
-      // Resets the busy flag so the next queued request can start. A coroutine already running is
-      // not stopped here; Dispose stops it first.
-      nowLoading = false;
     }
 
 
@@ -169,6 +172,7 @@ namespace RenmeTra.ResourceLoader{
     private System.Collections.IEnumerator ResourceLoadCoroutine(LoadingInfo loaderInfo){
       // Set first so Update cannot start another coroutine while this one yields.
       nowLoading = true;
+      loadingInfo = loaderInfo;
 
       var loadedAssets = new UnityEngine.Object[0];
 
@@ -247,6 +251,7 @@ namespace RenmeTra.ResourceLoader{
 
       loaderInfo.FinalizeResource();
       // Cleared last so the next request starts on the following Update.
+      loadingInfo = null;
       nowLoading = false;
     }
 
@@ -272,8 +277,14 @@ namespace RenmeTra.ResourceLoader{
 
     public void Dispose(){
       // Coroutines are stopped first so none can run a callback or reset nowLoading after the
-      // cancel.
+      // cancel; the stopped request is cancelled and the busy flag reset.
       StopAllCoroutines();
+      if (loadingInfo != null){
+        loadingInfo.Cancel();
+        loadingInfo.FinalizeResource();
+        loadingInfo = null;
+      }
+      nowLoading = false;
 
       CancelLoadAll();
       UnloadLoadedAssetBundle(true);

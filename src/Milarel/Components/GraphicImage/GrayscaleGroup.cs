@@ -53,6 +53,12 @@ namespace Milarel.Components.GraphicImage
             if (!graphicsOnHierarchy.Contains(graphic))
             {
                 graphicsOnHierarchy.Add(graphic);
+                // While grayscale is on, its backup is taken too, so the backups stay matched by
+                // index.
+                if (IsGrayscale)
+                {
+                    graphicsColors.Add(graphic.color);
+                }
             }
         }
 
@@ -66,6 +72,11 @@ namespace Milarel.Components.GraphicImage
             if (!effectiveImagesOnHierarchy.Contains(image))
             {
                 effectiveImagesOnHierarchy.Add(image);
+                if (IsGrayscale)
+                {
+                    effectTypes.Add(image.FilterType);
+                    overwriteColors.Add(image.OverwriteColor);
+                }
             }
         }
 
@@ -79,6 +90,10 @@ namespace Milarel.Components.GraphicImage
 
             if (null != graphicsOnHierarchy && graphicsOnHierarchy.Contains(graphic))
             {
+                if (IsGrayscale)
+                {
+                    graphicsColors.RemoveAt(graphicsOnHierarchy.IndexOf(graphic));
+                }
                 graphicsOnHierarchy.Remove(graphic);
             }
         }
@@ -87,6 +102,11 @@ namespace Milarel.Components.GraphicImage
         {
             if (null != effectiveImagesOnHierarchy && effectiveImagesOnHierarchy.Contains(image))
             {
+                if (IsGrayscale)
+                {
+                    effectTypes.RemoveAt(effectiveImagesOnHierarchy.IndexOf(image));
+                    overwriteColors.RemoveAt(effectiveImagesOnHierarchy.IndexOf(image));
+                }
                 effectiveImagesOnHierarchy.Remove(image);
             }
         }
@@ -134,11 +154,13 @@ namespace Milarel.Components.GraphicImage
             {
                 graphicsOnHierarchy.ForEach(g =>
                 {
-                    // Red drives every channel here, matching EffectiveImage's grayscale formula.
+                    // Red drives every channel here, matching EffectiveImage's grayscale formula. The
+                    // backed up colour is tinted, so reapplying does not tint a tinted colour again.
+                    var backupColor = graphicsColors[graphicsOnHierarchy.IndexOf(g)];
                     g.color = new Color(
-                        grayscaleOverwriteColor.r * g.color.r,
-                        grayscaleOverwriteColor.g * g.color.r,
-                        grayscaleOverwriteColor.b * g.color.r,
+                        grayscaleOverwriteColor.r * backupColor.r,
+                        grayscaleOverwriteColor.g * backupColor.r,
+                        grayscaleOverwriteColor.b * backupColor.r,
                         g.color.a);
                 });
             }
@@ -153,8 +175,8 @@ namespace Milarel.Components.GraphicImage
 
             if (null != effectiveImagesOnHierarchy)
             {
-                // Backups are matched by index, so adding or removing graphics between enable and
-                // disable misaligns them or runs past the saved lists.
+                // Backups are matched by index; Add and Remove keep them matched between enable and
+                // disable.
                 for (var i = 0; i < effectiveImagesOnHierarchy.Count; i++)
                 {
                     effectiveImagesOnHierarchy[i].FilterType = effectTypes[i];

@@ -283,11 +283,9 @@ namespace Milarel.Scene.AssetBundleDownloadScene
                         scene.DownloadProgressUI.AcceptDownloadProgress(webRequest.downloadProgress, scene.CurrentDownloadTargetIndex + 1, scene.downloadTargets.Count, scene.downloadedBytes + downloaded, scene.downloadTargetsAllBytes);
 
                         // The timeout measures stall time, not total time: the 10-second clock
-                        // resets whenever more bytes arrive. If Bytes is zero, downloaded never
-                        // grows, so the request times out 10 seconds after it started unless it
-                        // completes first.
-                        if( downloaded > beforeDownloaded ) {
-                            beforeDownloaded = downloaded;
+                        // resets whenever more bytes arrive, whether or not Bytes is known.
+                        if( webRequest.downloadedBytes > beforeDownloaded ) {
+                            beforeDownloaded = webRequest.downloadedBytes;
                             beginTime = Time.realtimeSinceStartup;
                         } else if( ( Time.realtimeSinceStartup - beginTime ) > timeOutSeconds ) {
                             timeOuted = true;

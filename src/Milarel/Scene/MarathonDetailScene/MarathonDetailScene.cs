@@ -90,6 +90,7 @@ namespace Milarel.Scene.MarathonDetailScene
 
 			public override void OnPressBackKey()
 			{
+				ClearEvents();
 				BackToTitle();
 			}
 

@@ -136,7 +136,7 @@ namespace Milarel.UI.StageSelectScene
 				{
 					// Times over 9999.99 are capped at that value so the display width stays
 					// bounded.
-					bestTimeImageNumber.text = scoreData.BestTimeInTrial > bestTimeMax ? bestTimeMax.ToString(CultureInfo.InvariantCulture) : scoreData.BestTimeInTrial.ToString("n2");
+					bestTimeImageNumber.text = scoreData.BestTimeInTrial > bestTimeMax ? bestTimeMax.ToString(CultureInfo.InvariantCulture) : scoreData.BestTimeInTrial.ToString("n2", CultureInfo.InvariantCulture);
 				}
 
 				// Death counts are shown after ':' and capped at 9999.
@@ -151,7 +151,7 @@ namespace Milarel.UI.StageSelectScene
 				}
 				else
 				{
-					bestTimeImageNumber.text = scoreData.BestTimeInTraining > bestTimeMax ? bestTimeMax.ToString(CultureInfo.InvariantCulture) : scoreData.BestTimeInTraining.ToString("n2");
+					bestTimeImageNumber.text = scoreData.BestTimeInTraining > bestTimeMax ? bestTimeMax.ToString(CultureInfo.InvariantCulture) : scoreData.BestTimeInTraining.ToString("n2", CultureInfo.InvariantCulture);
 				}
 
 				deadCountIMageNumber.text = scoreData.DeadCountInTraining > deadCountMax ? ":" + deadCountMax : ":" + scoreData.DeadCountInTraining;

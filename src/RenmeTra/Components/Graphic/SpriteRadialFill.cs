@@ -92,6 +92,11 @@ namespace RenmeTra.Components.Graphic
         /// </summary>
         private MeshFilter meshFilter;
 
+        /// <summary>
+        /// The default material copy made for this fill
+        /// </summary>
+        private Material createdMaterial;
+
         #endregion
 
         #region Properties ( Getter and setter )
@@ -187,6 +192,7 @@ namespace RenmeTra.Components.Graphic
             {
                 this.sprite = value;
                 SetupRenderer();
+                DrawSprites();
             }
         }
 
@@ -495,11 +501,11 @@ namespace RenmeTra.Components.Graphic
             var vector2 = rect.width * vector.z;
             var num2 = rect.height * vector.w;
             // The x terms reduce to -pivot.x / pixelsPerUnit and (rect.width * vector.z - pivot.x)
-            // / pixelsPerUnit for the left and right edges.
+            // / pixelsPerUnit for the left and right edges, the y terms likewise with the height.
             vector = new Vector4(-(vector2 / this.sprite.pixelsPerUnit * (this.sprite.pivot.x / vector2)),
-                -(vector2 / this.sprite.pixelsPerUnit * (this.sprite.pivot.y / vector2)),
-                vector2 / this.sprite.pixelsPerUnit * (this.sprite.pivot.x / vector2),
-                vector2 / this.sprite.pixelsPerUnit * (this.sprite.pivot.y / vector2));
+                -(num2 / this.sprite.pixelsPerUnit * (this.sprite.pivot.y / num2)),
+                (vector2 - this.sprite.pivot.x) / this.sprite.pixelsPerUnit,
+                (num2 - this.sprite.pivot.y) / this.sprite.pixelsPerUnit);
             return vector;
         }
 
@@ -543,9 +549,10 @@ namespace RenmeTra.Components.Graphic
             // マテリアルの設定
             if (this.MeshRenderer.sharedMaterial == null)
             {
-                // Falls back to Unity's built-in default sprite material, loaded through
-                // GetBuiltinResource.
-                this.MeshRenderer.sharedMaterial = Resources.GetBuiltinResource<Material>("Sprites-Default.mat");
+                // Falls back to a copy of Unity's built-in default sprite material, loaded through
+                // GetBuiltinResource, so setting this sprite's texture leaves other fills alone.
+                this.MeshRenderer.sharedMaterial = new Material(Resources.GetBuiltinResource<Material>("Sprites-Default.mat"));
+                this.createdMaterial = this.MeshRenderer.sharedMaterial;
             }
 
             // メッシュの設定
@@ -557,6 +564,12 @@ namespace RenmeTra.Components.Graphic
 
         public void Dispose()
         {
+            // The mesh and the material copy belong to this fill alone.
+            if (this.meshFilter != null)
+            {
+                Destroy(this.meshFilter.sharedMesh);
+            }
+            Destroy(this.createdMaterial);
             this.meshFilter = null;
             this.meshRenderer = null;
         }

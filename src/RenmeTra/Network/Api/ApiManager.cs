@@ -56,15 +56,16 @@ namespace RenmeTra.Network.Api
         /// <param name="onComplete">リクエストの返答で呼ばれる</param>
         public void Request(IApi api, Action<IApi> onComplete)
         {
-            // Only requests still waiting in the queue are checked, so the request currently being
-            // sent can be queued a second time. Adding it to callbacks then throws, because the
-            // key is already there.
-            if (apis.Contains(api))
+            // Both the requests waiting in the queue and the one being sent count as already
+            // requested.
+            if (apis.Contains(api) || currentRequestingApi == api)
             {
                 Debug.LogError("Already Requesting Api");
                 return;
             }
 
+            // A request cancelled earlier is sent again.
+            api.Cancelled = false;
             apis.Enqueue(api);
             callbacks.Add(api, onComplete);
 
@@ -136,11 +137,12 @@ namespace RenmeTra.Network.Api
             currentRequestingApi.GetRequest().RequestId = requestId;
             requestId = requestId + 1;
 
+            var requestingApi = currentRequestingApi;
             StartCoroutine(RequestingApi(currentRequestingApi, () =>
             {
-                // CancelAllRequest sets this to null while a request is in flight; that request's
-                // completion then stops here.
-                if (currentRequestingApi == null)
+                // CancelAllRequest sets this to null while a request is in flight, and a new request
+                // may have started since; that request's completion then stops here.
+                if (currentRequestingApi != requestingApi)
                 {
                     return;
                 }

@@ -58,8 +58,7 @@ namespace RenmeTra.ResourceLoader.Resource
     /// <returns>ロードされたアセットの実態(Assetbundleがロードされていない場合やアセットのロードに失敗した場合はnullを返す)</returns>
     public T Load<T>(string assetName) where T : UnityEngine.Object
     {
-      // Throws if AssetBundle is null, unlike LoadAsync, which returns null.
-      return AssetBundle.LoadAsset<T>(assetName);
+      return AssetBundle != null ? AssetBundle.LoadAsset<T>(assetName) : null;
     }
 
     /// <summary>

@@ -6,7 +6,8 @@ namespace RenmeTra.ResourceLoader.Storage{
   /// <summary>AssetBundleバイナリファイルをストリーミングダウンロードしてストレージに保存するためのハンドラ</summary>
   public class AssetbundleDownloadToFileHandler : DownloadHandlerScript{
     /// <summary>
-    /// File handle stays open from construction until CompleteContent.
+    /// File handle stays open from construction until CompleteContent, or until Dispose when the
+    /// download fails or is left.
     /// </summary>
     private FileStream fileStream;
     private int offset;
@@ -37,6 +38,11 @@ namespace RenmeTra.ResourceLoader.Storage{
 
     protected override void CompleteContent(){
       CloseAndDisposeFileStream();
+    }
+
+    public override void Dispose(){
+      CloseAndDisposeFileStream();
+      base.Dispose();
     }
 
     protected override void ReceiveContentLength(int contentLength){

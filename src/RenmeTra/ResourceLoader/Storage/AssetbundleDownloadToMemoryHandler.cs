@@ -42,8 +42,8 @@ namespace RenmeTra.ResourceLoader.Storage{
 
     protected override void CompleteContent(){
       if (onCompleteDownloadCallback != null && memoryStream != null){
-        // The callback gets the stream's internal buffer directly, without copying it.
-        onCompleteDownloadCallback(acceptedPath, memoryStream.GetBuffer());
+        // The callback gets a copy of the bytes received, without the stream's spare capacity.
+        onCompleteDownloadCallback(acceptedPath, memoryStream.ToArray());
         onCompleteDownloadCallback = null;
       }
 

@@ -69,7 +69,8 @@ namespace RenmeTra.UI.Components.ScrollListView {
                 cachedCellCountInRect = 10;
             }
             
-            for (int i = 0; i < cachedCellCountInRect; i++) {
+            // Only the cells missing from the pool are made, so a smaller cell size enlarges it.
+            for (int i = cachedCells.Count; i < cachedCellCountInRect; i++) {
                 var cell = Instantiate(listViewCellPrefab);
                 cell.name = $"{listViewCellPrefab.name}_{i}";
                 // Activating then hiding makes sure the cell's own activation has run once before
@@ -214,6 +215,7 @@ namespace RenmeTra.UI.Components.ScrollListView {
             cellWidth = newCellWidth;
             cellHeight = newCellHeight;
             cellInterval = newCellInterval;
+            isCreateCacheCell = false;
             AcceptCellData(cellDataObjects);
         }
 
@@ -223,7 +225,7 @@ namespace RenmeTra.UI.Components.ScrollListView {
             // One row's pitch: cells are stacked downward at y = -index * sizeCell.
             float sizeCell = cellHeight + cellInterval;
 
-            // Releasing old blocks frees their pooled views but does not clear activeCellDatas.
+            // Releasing old blocks frees their pooled views and clears activeCellDatas.
             DisposeAcceptedCellDatas();
 
             // Hide all cached cells.
@@ -295,6 +297,7 @@ namespace RenmeTra.UI.Components.ScrollListView {
                 cb.Dispose();
             }
             cellBlocks.Clear();
+            activeCellDatas.Clear();
         }
         
         public override void OnDrag(PointerEventData data) {

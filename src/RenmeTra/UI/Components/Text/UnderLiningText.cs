@@ -190,6 +190,7 @@ namespace RenmeTra.UI.Components.Text {
                 // Line height is the tallest glyph seen on that line.
                 rect.height = rect.height < rectHeight ? rectHeight : rect.height;
                 rect.width = vertexList[i + 1].position.x - rect.x;
+                rect.y = Mathf.Min(rect.y, vertexList[i + 4].position.y);
                 list[list.Count - 1] = rect;
                 cornerPosition[0].x = Math.Min(cornerPosition[0].x, vertexList[i].position.x);
                 cornerPosition[0].y = Math.Max(cornerPosition[0].y, vertexList[i].position.y);

@@ -87,10 +87,8 @@ namespace Milarel.Components.Common.Graphic.ImageNumber
                 if (imageInfo.sprite == null)
                     continue;
 
-                // Only when the very first character has a glyph. If it is skipped,
-                // beforeImageInfo stays null and later glyphs are never placed, so nothing is
-                // drawn.
-                if (i == 0)
+                // The first character that has a glyph starts at the origin.
+                if (beforeImageInfo == null)
                 {
                     imageInfo.rect.x = 0;
                     imageInfo.rect.y = 0;
