@@ -277,8 +277,7 @@ namespace RenmeTra
 			{
 				// The field is cleared after the handler runs, so an exception accepted during the
 				// handler is dropped.
-				Exception except = acceptedException;
-				OnCatchUnhandledException(except);
+				OnCatchUnhandledException(acceptedException);
 
 				acceptedException = null;
 			}

@@ -285,8 +285,7 @@ namespace RenmeTra.Audio
 
             // The length is passed but disposal waits on IsPlaying, so a looping effect lives
             // until stopped.
-            var audioLength = se.Length;
-            StartCoroutine(SeDelayDispose(se, audioLength));
+            StartCoroutine(SeDelayDispose(se, se.Length));
 
             return se;
         }

@@ -79,15 +79,14 @@ namespace RenmeTra.ObjectCache
 			T result = GetCache(prefab);
 			if (result != null)
 			{
-				T returnObject = result;
 				// Taking the object out of its slot before returning it keeps one object from
 				// being handed out twice.
 				RemoveFromCache(prefab, result);
 				// Setting the parent moves the object out of the inactive container, which makes
 				// it active again.
-				returnObject.transform.parent = parentTransform;
-				((ICacheObject)returnObject).OnLoadFromCache();
-				return returnObject;
+				result.transform.parent = parentTransform;
+				((ICacheObject)result).OnLoadFromCache();
+				return result;
 			}
 
 			var instObj = (ICacheObject)Instantiate(prefab, parentTransform);

@@ -135,9 +135,9 @@ namespace RenmeTra.ResourceLoader{
       // Dropped requests are marked cancelled, so nothing waits on them, and their callbacks are
       // cleared before the queue is emptied, so none can report back. A coroutine already running
       // is not stopped here and clears the busy flag itself; Dispose stops it first.
-      foreach (var queue in loadQue){
-        queue.Cancel();
-        queue.FinalizeResource();
+      foreach (var info in loadQue){
+        info.Cancel();
+        info.FinalizeResource();
       }
 
       loadQue.Clear();

@@ -94,17 +94,15 @@ namespace RenmeTra.SceneFsm{
     /// </remarks>
     /// <param name="onCompleteClose">全てのUIを閉じ終わった時に呼ばれるコールバック</param>
     protected void CloseAllManagedUI(Action onCompleteClose){
-      var callback = onCompleteClose;
-
       // Nothing to wait for, so the callback runs at once within this call.
       if (uiList == null || uiList.Count <= 0){
-        callback();
+        onCompleteClose();
         return;
       }
 
       // The watcher starts before Close is called so it picks up UIs that finish closing this
       // frame. Its first check runs before any UI is closed, so it yields at least once.
-      StartCoroutine(CheckAllCloseUiCoroutine(callback));
+      StartCoroutine(CheckAllCloseUiCoroutine(onCompleteClose));
 
       // アニメーションが完了してから閉じてもらうおう
       uiList.ForEach(ui => {
@@ -115,14 +113,12 @@ namespace RenmeTra.SceneFsm{
     }
 
     private IEnumerator CheckAllCloseUiCoroutine(Action onCompleteClose) {
-      var callback = onCompleteClose;
-
       // Waits for every managed UI to report IsClosed. A destroyed entry would throw here.
       while (uiList != null && uiList.Count > 0 && uiList.Any(ui => !ui.IsClosed)) {
         yield return null;
       }
 
-      callback();
+      onCompleteClose();
     }
 
     /// <summary>シーンを終了する</summary>

@@ -28,8 +28,8 @@ namespace RenmeTra.Security {
         BlockSize = blockSize,
       };
 
-      var kk = Encoding.UTF8.GetBytes(key);
-      var derive = new Rfc2898DeriveBytes(password, kk){ IterationCount = iterationCount };
+      var salt = Encoding.UTF8.GetBytes(key);
+      var derive = new Rfc2898DeriveBytes(password, salt){ IterationCount = iterationCount };
       // 128 / 8 = 16 key bytes first, then the next 16 bytes as the IV; the order must match
       // Decrypt.
       cipher.Key = derive.GetBytes(cipher.KeySize / 8);
@@ -54,8 +54,8 @@ namespace RenmeTra.Security {
         BlockSize = blockSize,
       };
 
-      var kk = Encoding.UTF8.GetBytes(key);
-      var derive = new Rfc2898DeriveBytes(password, kk){ IterationCount = iterationCount };
+      var salt = Encoding.UTF8.GetBytes(key);
+      var derive = new Rfc2898DeriveBytes(password, salt){ IterationCount = iterationCount };
       cipher.Key = derive.GetBytes(cipher.KeySize / 8);
       cipher.IV = derive.GetBytes(cipher.BlockSize / 8);
 

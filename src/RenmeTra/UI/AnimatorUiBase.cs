@@ -20,7 +20,7 @@ namespace RenmeTra.UI
 
         [SerializeField] private AnimatorUiBase[] childUiForAnimationEvent;
         [SerializeField] private AnimatorUpdateMode uiAnimationUpdateMode = AnimatorUpdateMode.UnscaledTime;
-        private AnimatorUiBase.AnimationTypes animationTypes;
+        private AnimationTypes animationTypes;
         private Action completeAnimation;
         private Animator animator;
         private bool nowAnimating;
@@ -83,7 +83,7 @@ namespace RenmeTra.UI
                     // Open counts as finished only when normalizedTime has reached 1, so a looping
                     // or still-playing state reports false.
                     if (Animator.GetCurrentAnimatorStateInfo(0).fullPathHash == StateHashNameOpen &&
-                        (double) Animator.GetCurrentAnimatorStateInfo(0).normalizedTime >= 1.0)
+                        Animator.GetCurrentAnimatorStateInfo(0).normalizedTime >= 1f)
                         return true;
                 }
 
@@ -98,7 +98,7 @@ namespace RenmeTra.UI
                 if (Animator != null)
                 {
                     if (Animator.GetCurrentAnimatorStateInfo(0).fullPathHash == StateHashNameClose &&
-                        (double) Animator.GetCurrentAnimatorStateInfo(0).normalizedTime >= 1.0)
+                        Animator.GetCurrentAnimatorStateInfo(0).normalizedTime >= 1f)
                         return true;
                 }
 
@@ -124,7 +124,7 @@ namespace RenmeTra.UI
         {
             if (Animator == null || !gameObject.activeInHierarchy || Animator.runtimeAnimatorController == null)
                 return;
-            animationTypes = AnimatorUiBase.AnimationTypes.Open;
+            animationTypes = AnimationTypes.Open;
             // Plays at normalized time 1 to jump straight to the final frame without animating.
             Animator.Play(StateHashNameOpen, 0, 1f);
         }
@@ -133,14 +133,14 @@ namespace RenmeTra.UI
         {
             if (Animator == null || !gameObject.activeInHierarchy || Animator.runtimeAnimatorController == null)
                 return;
-            animationTypes = AnimatorUiBase.AnimationTypes.Close;
+            animationTypes = AnimationTypes.Close;
             Animator.Play(StateHashNameClose, 0, 1f);
         }
 
         public override void OpenAnimation(Action callback = null)
         {
             completeAnimation = callback;
-            animationTypes = AnimatorUiBase.AnimationTypes.Open;
+            animationTypes = AnimationTypes.Open;
             // Cancelling first lets a new open or close replace a pending one, since Wait refuses
             // a duplicate identifier.
             CancelWait(WaitIdForUiOpenAndCloseAnimation);
@@ -161,7 +161,7 @@ namespace RenmeTra.UI
         public override void CloseAnimation(Action callback = null)
         {
             completeAnimation = callback;
-            animationTypes = AnimatorUiBase.AnimationTypes.Close;
+            animationTypes = AnimationTypes.Close;
             CancelWait(WaitIdForUiOpenAndCloseAnimation);
             Wait(0.0f, BeginUiAnimation, WaitIdForUiOpenAndCloseAnimation);
         }
@@ -177,7 +177,7 @@ namespace RenmeTra.UI
 
         private void BeginUiAnimation()
         {
-            var nameHash = animationTypes == AnimatorUiBase.AnimationTypes.Open
+            var nameHash = animationTypes == AnimationTypes.Open
                 ? StateHashNameOpen
                 : StateHashNameClose;
             Animator.Play(nameHash);
@@ -191,12 +191,12 @@ namespace RenmeTra.UI
             UpdateWaitSec(Time.unscaledDeltaTime * AnimationSpeed);
             if (!nowAnimating)
                 return;
-            if (animationTypes == AnimatorUiBase.AnimationTypes.Open)
+            if (animationTypes == AnimationTypes.Open)
             {
                 if (Animator != null)
                 {
                     if (Animator.GetCurrentAnimatorStateInfo(0).fullPathHash == StateHashNameOpen &&
-                        (double) Animator.GetCurrentAnimatorStateInfo(0).normalizedTime >= 1.0)
+                        Animator.GetCurrentAnimatorStateInfo(0).normalizedTime >= 1f)
                     {
                         // Cleared before the callbacks so a callback that starts another animation
                         // is not cut short.
@@ -209,10 +209,10 @@ namespace RenmeTra.UI
             }
             else
             {
-                if (!(Animator != null))
+                if (Animator == null)
                     return;
                 if (Animator.GetCurrentAnimatorStateInfo(0).fullPathHash == StateHashNameClose &&
-                    (double) Animator.GetCurrentAnimatorStateInfo(0).normalizedTime >= 1.0)
+                    Animator.GetCurrentAnimatorStateInfo(0).normalizedTime >= 1f)
                 {
                     nowAnimating = false;
                     if (completeAnimation != null)
@@ -237,10 +237,9 @@ namespace RenmeTra.UI
         /// negative index is not filtered.
         /// </summary>
         private AnimatorUiBase GetChildUi(int uiIndex) => childUiForAnimationEvent != null &&
-                                                          ((IEnumerable<AnimatorUiBase>) childUiForAnimationEvent)
-                                                          .Count<AnimatorUiBase>() > uiIndex
+                                                          childUiForAnimationEvent.Count() > uiIndex
             ? childUiForAnimationEvent[uiIndex]
-            : (AnimatorUiBase) null;
+            : null;
 
         /// <summary>
         /// Meant as a target for animation events, which pass the child index as their int

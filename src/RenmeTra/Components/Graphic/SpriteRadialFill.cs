@@ -75,12 +75,12 @@ namespace RenmeTra.Components.Graphic
         /// <summary>
         /// Cached xy vertex position
         /// </summary>
-        private readonly Vector3[] s_Xy = new Vector3[4];
+        private readonly Vector3[] cachedXy = new Vector3[4];
 
         /// <summary>
         /// Cached uv vertex position
         /// </summary>
-        private readonly Vector3[] s_Uv = new Vector3[4];
+        private readonly Vector3[] cachedUv = new Vector3[4];
 
         /// <summary>
         /// Caching mesh renderer
@@ -222,10 +222,10 @@ namespace RenmeTra.Components.Graphic
                 var dimension = this.GetDrawingDimensions();
                 var v = this.sprite != null ? UnityEngine.Sprites.DataUtility.GetOuterUV(sprite) : Vector4.zero;
 
-                var uv0 = v.x;
-                var uv0x = v.y;
-                var uv1 = v.z;
-                var uv1y = v.w;
+                var uvMinX = v.x;
+                var uvMinY = v.y;
+                var uvMaxX = v.z;
+                var uvMaxY = v.w;
 
                 for (var i = 0; i < 4; ++i)
                 {
@@ -253,24 +253,24 @@ namespace RenmeTra.Components.Graphic
                         w = 1f;
                     }
 
-                    this.s_Xy[0].x = Mathf.Lerp(dimension.x, dimension.z, x);
-                    this.s_Xy[1].x = this.s_Xy[0].x;
-                    this.s_Xy[2].x = Mathf.Lerp(dimension.x, dimension.z, z);
-                    this.s_Xy[3].x = this.s_Xy[2].x;
+                    this.cachedXy[0].x = Mathf.Lerp(dimension.x, dimension.z, x);
+                    this.cachedXy[1].x = this.cachedXy[0].x;
+                    this.cachedXy[2].x = Mathf.Lerp(dimension.x, dimension.z, z);
+                    this.cachedXy[3].x = this.cachedXy[2].x;
 
-                    this.s_Xy[0].y = Mathf.Lerp(dimension.y, dimension.w, y);
-                    this.s_Xy[1].y = Mathf.Lerp(dimension.y, dimension.w, w);
-                    this.s_Xy[2].y = this.s_Xy[1].y;
-                    this.s_Xy[3].y = this.s_Xy[0].y;
+                    this.cachedXy[0].y = Mathf.Lerp(dimension.y, dimension.w, y);
+                    this.cachedXy[1].y = Mathf.Lerp(dimension.y, dimension.w, w);
+                    this.cachedXy[2].y = this.cachedXy[1].y;
+                    this.cachedXy[3].y = this.cachedXy[0].y;
 
-                    this.s_Uv[0].x = Mathf.Lerp(uv0, uv1, x);
-                    this.s_Uv[1].x = this.s_Uv[0].x;
-                    this.s_Uv[2].x = Mathf.Lerp(uv0, uv1, z);
-                    this.s_Uv[3].x = this.s_Uv[2].x;
-                    this.s_Uv[0].y = Mathf.Lerp(uv0x, uv1y, y);
-                    this.s_Uv[1].y = Mathf.Lerp(uv0x, uv1y, w);
-                    this.s_Uv[2].y = this.s_Uv[1].y;
-                    this.s_Uv[3].y = this.s_Uv[0].y;
+                    this.cachedUv[0].x = Mathf.Lerp(uvMinX, uvMaxX, x);
+                    this.cachedUv[1].x = this.cachedUv[0].x;
+                    this.cachedUv[2].x = Mathf.Lerp(uvMinX, uvMaxX, z);
+                    this.cachedUv[3].x = this.cachedUv[2].x;
+                    this.cachedUv[0].y = Mathf.Lerp(uvMinY, uvMaxY, y);
+                    this.cachedUv[1].y = Mathf.Lerp(uvMinY, uvMaxY, w);
+                    this.cachedUv[2].y = this.cachedUv[1].y;
+                    this.cachedUv[3].y = this.cachedUv[0].y;
 
                     // Each quadrant takes a quarter of the fill. For example, with fillAmount 0.6
                     // and fillBegin Bottom, clockwise values for quadrants 0 to 3 are 2.4, 1.4,
@@ -281,31 +281,31 @@ namespace RenmeTra.Components.Graphic
 
                     // The corner passed in is the one diagonally opposite each quadrant's index,
                     // which is where that quadrant's cut pivots.
-                    if (RadialCut(this.s_Xy, this.s_Uv, Mathf.Clamp01(val), this.fillClockwise, (i + 2) % 4))
+                    if (RadialCut(this.cachedXy, this.cachedUv, Mathf.Clamp01(val), this.fillClockwise, (i + 2) % 4))
                     {
-                        AddQuad(ref mesh, this.s_Xy, this.color, this.s_Uv);
+                        AddQuad(ref mesh, this.cachedXy, this.color, this.cachedUv);
                     }
                 }
 
                 v = dimension;
 
-                this.s_Xy[0].x = v.x;
-                this.s_Xy[0].y = v.y;
-                this.s_Xy[1].x = v.x;
-                this.s_Xy[1].y = v.w;
-                this.s_Xy[2].x = v.z;
-                this.s_Xy[2].y = v.w;
-                this.s_Xy[3].x = v.z;
-                this.s_Xy[3].y = v.y;
+                this.cachedXy[0].x = v.x;
+                this.cachedXy[0].y = v.y;
+                this.cachedXy[1].x = v.x;
+                this.cachedXy[1].y = v.w;
+                this.cachedXy[2].x = v.z;
+                this.cachedXy[2].y = v.w;
+                this.cachedXy[3].x = v.z;
+                this.cachedXy[3].y = v.y;
 
-                this.s_Uv[0] = Vector3.zero;
-                this.s_Uv[1] = Vector3.zero;
-                this.s_Uv[2] = Vector3.zero;
-                this.s_Uv[3] = Vector3.zero;
+                this.cachedUv[0] = Vector3.zero;
+                this.cachedUv[1] = Vector3.zero;
+                this.cachedUv[2] = Vector3.zero;
+                this.cachedUv[3] = Vector3.zero;
 
                 // Adds a fully transparent quad over the whole rect so that the mesh bounds stay
                 // the same at every fill amount.
-                AddQuad(ref mesh, this.s_Xy, new Color(0f, 0f, 0f, 0f), this.s_Uv);
+                AddQuad(ref mesh, this.cachedXy, new Color(0f, 0f, 0f, 0f), this.cachedUv);
             }
 
             this.MeshFilter.mesh = mesh;
@@ -397,10 +397,9 @@ namespace RenmeTra.Components.Graphic
         /// <param name="corner"></param>
         private static void RadialCut(Vector3[] xy, float cos, float sin, bool invert, int corner)
         {
-            var i = corner;
-            var num = (corner + 1) % 4;
-            var num2 = (corner + 2) % 4;
-            var num3 = (corner + 3) % 4;
+            var nextCorner = (corner + 1) % 4;
+            var oppositeCorner = (corner + 2) % 4;
+            var previousCorner = (corner + 3) % 4;
             // For odd corners the roles of x and y are swapped compared with even corners.
             if ((corner & 1) == 1)
             {
@@ -412,8 +411,8 @@ namespace RenmeTra.Components.Graphic
                     sin = 1f;
                     if (invert)
                     {
-                        xy[num].x = Mathf.Lerp(xy[i].x, xy[num2].x, cos);
-                        xy[num2].x = xy[num].x;
+                        xy[nextCorner].x = Mathf.Lerp(xy[corner].x, xy[oppositeCorner].x, cos);
+                        xy[oppositeCorner].x = xy[nextCorner].x;
                     }
                 }
                 else if (cos > sin)
@@ -422,8 +421,8 @@ namespace RenmeTra.Components.Graphic
                     cos = 1f;
                     if (!invert)
                     {
-                        xy[num2].y = Mathf.Lerp(xy[i].y, xy[num2].y, sin);
-                        xy[num3].y = xy[num2].y;
+                        xy[oppositeCorner].y = Mathf.Lerp(xy[corner].y, xy[oppositeCorner].y, sin);
+                        xy[previousCorner].y = xy[oppositeCorner].y;
                     }
                 }
                 else
@@ -434,11 +433,11 @@ namespace RenmeTra.Components.Graphic
 
                 if (!invert)
                 {
-                    xy[num3].x = Mathf.Lerp(xy[i].x, xy[num2].x, cos);
+                    xy[previousCorner].x = Mathf.Lerp(xy[corner].x, xy[oppositeCorner].x, cos);
                     return;
                 }
 
-                xy[num].y = Mathf.Lerp(xy[i].y, xy[num2].y, sin);
+                xy[nextCorner].y = Mathf.Lerp(xy[corner].y, xy[oppositeCorner].y, sin);
                 return;
             }
 
@@ -448,8 +447,8 @@ namespace RenmeTra.Components.Graphic
                 cos = 1f;
                 if (!invert)
                 {
-                    xy[num].y = Mathf.Lerp(xy[i].y, xy[num2].y, sin);
-                    xy[num2].y = xy[num].y;
+                    xy[nextCorner].y = Mathf.Lerp(xy[corner].y, xy[oppositeCorner].y, sin);
+                    xy[oppositeCorner].y = xy[nextCorner].y;
                 }
             }
             else if (sin > cos)
@@ -458,8 +457,8 @@ namespace RenmeTra.Components.Graphic
                 sin = 1f;
                 if (invert)
                 {
-                    xy[num2].x = Mathf.Lerp(xy[i].x, xy[num2].x, cos);
-                    xy[num3].x = xy[num2].x;
+                    xy[oppositeCorner].x = Mathf.Lerp(xy[corner].x, xy[oppositeCorner].x, cos);
+                    xy[previousCorner].x = xy[oppositeCorner].x;
                 }
             }
             else
@@ -470,11 +469,11 @@ namespace RenmeTra.Components.Graphic
 
             if (invert)
             {
-                xy[num3].y = Mathf.Lerp(xy[i].y, xy[num2].y, sin);
+                xy[previousCorner].y = Mathf.Lerp(xy[corner].y, xy[oppositeCorner].y, sin);
                 return;
             }
 
-            xy[num].x = Mathf.Lerp(xy[i].x, xy[num2].x, cos);
+            xy[nextCorner].x = Mathf.Lerp(xy[corner].x, xy[oppositeCorner].x, cos);
         }
 
         /// <summary>
@@ -492,21 +491,20 @@ namespace RenmeTra.Components.Graphic
             var size = this.sprite == null ? Vector2.zero : new Vector2(this.sprite.rect.width, this.sprite.rect.height);
 
             var rect = this.sprite.rect;
-            var intSize = Mathf.RoundToInt(size.x);
-            var num = Mathf.RoundToInt(size.y);
+            var spriteWidth = Mathf.RoundToInt(size.x);
+            var spriteHeight = Mathf.RoundToInt(size.y);
             // Normalized padding from 0 to 1. The divisions go by zero when the sprite rect rounds
             // to zero width or height.
-            var vector = new Vector4(padding.x / intSize, padding.y / num, (intSize - padding.z) / intSize,
-                (num - padding.w) / num);
-            var vector2 = rect.width * vector.z;
-            var num2 = rect.height * vector.w;
-            // The x terms reduce to -pivot.x / pixelsPerUnit and (rect.width * vector.z - pivot.x)
+            var normalizedPadding = new Vector4(padding.x / spriteWidth, padding.y / spriteHeight, (spriteWidth - padding.z) / spriteWidth,
+                (spriteHeight - padding.w) / spriteHeight);
+            var drawWidth = rect.width * normalizedPadding.z;
+            var drawHeight = rect.height * normalizedPadding.w;
+            // The x terms reduce to -pivot.x / pixelsPerUnit and (rect.width * normalizedPadding.z - pivot.x)
             // / pixelsPerUnit for the left and right edges, the y terms likewise with the height.
-            vector = new Vector4(-(vector2 / this.sprite.pixelsPerUnit * (this.sprite.pivot.x / vector2)),
-                -(num2 / this.sprite.pixelsPerUnit * (this.sprite.pivot.y / num2)),
-                (vector2 - this.sprite.pivot.x) / this.sprite.pixelsPerUnit,
-                (num2 - this.sprite.pivot.y) / this.sprite.pixelsPerUnit);
-            return vector;
+            return new Vector4(-(drawWidth / this.sprite.pixelsPerUnit * (this.sprite.pivot.x / drawWidth)),
+                -(drawHeight / this.sprite.pixelsPerUnit * (this.sprite.pivot.y / drawHeight)),
+                (drawWidth - this.sprite.pivot.x) / this.sprite.pixelsPerUnit,
+                (drawHeight - this.sprite.pivot.y) / this.sprite.pixelsPerUnit);
         }
 
         void OnEnable()

@@ -6,9 +6,9 @@ namespace RenmeTra.Network.Api
     /// <summary>
     /// API を提供するサーバーの汎用処理を組み込んだ基底クラス
     /// </summary>
-    /// <typeparam name="T">リクエスト</typeparam>
-    /// <typeparam name="T2">レスポンス</typeparam>
-    public class ApiBase<T, T2> : IApi where T : ApiRequestParameter, new() where T2 : ApiResponse, new()
+    /// <typeparam name="TRequest">リクエスト</typeparam>
+    /// <typeparam name="TResponse">レスポンス</typeparam>
+    public class ApiBase<TRequest, TResponse> : IApi where TRequest : ApiRequestParameter, new() where TResponse : ApiResponse, new()
     {
         private readonly ApiRequestParameter requestParameter;
 
@@ -16,10 +16,10 @@ namespace RenmeTra.Network.Api
 
         public ApiBase()
         {
-            // The fields are typed as the base classes. Request and Response cast them back to T
-            // and T2.
-            requestParameter = new T();
-            responseObject = new T2();
+            // The fields are typed as the base classes. Request and Response cast them back to
+            // TRequest and TResponse.
+            requestParameter = new TRequest();
+            responseObject = new TResponse();
         }
 
         /// <summary>
@@ -53,7 +53,7 @@ namespace RenmeTra.Network.Api
         }
 
         /// <summary>
-        /// The object passed in must be a T2, or the Response getter will throw an
+        /// The object passed in must be a TResponse, or the Response getter will throw an
         /// InvalidCastException.
         /// </summary>
         public void SetResponse(ApiResponse response)
@@ -64,22 +64,22 @@ namespace RenmeTra.Network.Api
         /// <summary>
         /// InputParamをキャストつきで取得する
         /// </summary>
-        public T Request
+        public TRequest Request
         {
             get
             {
-                return (T)requestParameter;
+                return (TRequest)requestParameter;
             }
         }
 
         /// <summary>
         /// Responseをキャストつきで取得する
         /// </summary>
-        public T2 Response
+        public TResponse Response
         {
             get
             {
-                return (T2)responseObject;
+                return (TResponse)responseObject;
             }
         }
     }

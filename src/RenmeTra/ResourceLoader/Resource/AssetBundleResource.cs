@@ -86,8 +86,7 @@ namespace RenmeTra.ResourceLoader.Resource
       }
       // Sprite[] is loaded as the Sprite sub-assets of one asset, since a whole sheet is asked for
       // as an array.
-      AssetBundleRequest req = assetType == typeof(Sprite[]) ? AssetBundle.LoadAssetWithSubAssetsAsync<Sprite>(assetName) : AssetBundle.LoadAssetAsync(assetName, assetType);
-      return req;
+      return assetType == typeof(Sprite[]) ? AssetBundle.LoadAssetWithSubAssetsAsync<Sprite>(assetName) : AssetBundle.LoadAssetAsync(assetName, assetType);
     }
 
     /// <summary>

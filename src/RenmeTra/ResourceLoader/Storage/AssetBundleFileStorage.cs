@@ -59,8 +59,7 @@ namespace RenmeTra.ResourceLoader.Storage{
     public string StorageDirectory {
       get {
         // Built on every call from Application.persistentDataPath.
-        var path = string.Format("{0}/{1}", Application.persistentDataPath, StorageFolderName);
-        return path;
+        return string.Format("{0}/{1}", Application.persistentDataPath, StorageFolderName);
       }
     }
 

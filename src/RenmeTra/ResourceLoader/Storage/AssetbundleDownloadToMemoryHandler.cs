@@ -47,7 +47,7 @@ namespace RenmeTra.ResourceLoader.Storage{
         onCompleteDownloadCallback = null;
       }
 
-      CloseAndDisposeFileStream();
+      CloseAndDisposeMemoryStream();
     }
 
     protected override void ReceiveContentLength(int contentLength){
@@ -63,7 +63,7 @@ namespace RenmeTra.ResourceLoader.Storage{
       return (float)offset / downloadFileLength;
     }
 
-    private void CloseAndDisposeFileStream(){
+    private void CloseAndDisposeMemoryStream(){
       if (memoryStream != null){
         memoryStream.Flush();
         memoryStream.Close();

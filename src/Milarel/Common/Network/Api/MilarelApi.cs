@@ -1,6 +1,6 @@
 using RenmeTra.Network.Api;
 namespace Milarel.Common.Network.Api {
-	public class MilarelApi<T, T2> : ApiBase<T, T2> where T : MilarelApiRequestParameter, new() where T2 : MilarelApiResponse, new() {
+	public class MilarelApi<TRequest, TResponse> : ApiBase<TRequest, TResponse> where TRequest : MilarelApiRequestParameter, new() where TResponse : MilarelApiResponse, new() {
 		/// <summary>
 		/// Both the single and the batch request go to the same endpoint on the application server.
 		/// </summary>

@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using RenmeTra.UI.Components.ScrollListView;
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -29,9 +29,9 @@ namespace RenmeTra.UI.Components.ScrollListView {
         private RectTransform infinitVerticalScrollRectTransform;
         //Rectの4点を格納する
         private readonly Vector3[] viewportWorldCorners = new Vector3[4];
-        private readonly System.Collections.Generic.List<CellBlock> cellBlocks = new System.Collections.Generic.List<CellBlock>();
-        private readonly System.Collections.Generic.List<CellData> activeCellDatas = new System.Collections.Generic.List<CellData>();
-        private readonly System.Collections.Generic.List<ScrollListViewCell> cachedCells = new System.Collections.Generic.List<ScrollListViewCell>();
+        private readonly List<CellBlock> cellBlocks = new List<CellBlock>();
+        private readonly List<CellData> activeCellDatas = new List<CellData>();
+        private readonly List<ScrollListViewCell> cachedCells = new List<ScrollListViewCell>();
         private bool isInitialized;
         private bool isCreateCacheCell;
         private bool isAcceptedDataForInitialize;
@@ -42,7 +42,7 @@ namespace RenmeTra.UI.Components.ScrollListView {
         public float CellInterval => cellInterval;
         public Rect ContentRect => content.rect;
 
-        public System.Collections.Generic.List<ScrollListViewCell> CachedCells => cachedCells;
+        public List<ScrollListViewCell> CachedCells => cachedCells;
 
         public event Action<PointerEventData> OnScrollEvent;
         public event Action<ScrollListViewCell, object> OnActiveCellEvent;
@@ -211,7 +211,7 @@ namespace RenmeTra.UI.Components.ScrollListView {
         /// セルとなるデータを受け取りスクエアのサイズを再計算する
         /// </summary>
         /// <param name="cellDataObjects">スクロールリストのアイテム一つ一つの情報</param>
-        public void AcceptCellDataAndCellSize<T>(System.Collections.Generic.List<T> cellDataObjects, float newCellWidth, float newCellHeight, float newCellInterval) {
+        public void AcceptCellDataAndCellSize<T>(List<T> cellDataObjects, float newCellWidth, float newCellHeight, float newCellInterval) {
             cellWidth = newCellWidth;
             cellHeight = newCellHeight;
             cellInterval = newCellInterval;
@@ -219,7 +219,7 @@ namespace RenmeTra.UI.Components.ScrollListView {
             AcceptCellData(cellDataObjects);
         }
 
-        public void AcceptCellData<T>(System.Collections.Generic.List<T> cellDataObjects) {
+        public void AcceptCellData<T>(List<T> cellDataObjects) {
             StopMovement();
 
             // One row's pitch: cells are stacked downward at y = -index * sizeCell.
@@ -328,7 +328,7 @@ namespace RenmeTra.UI.Components.ScrollListView {
 
         private class CellBlock {
             private readonly float acceptedCellInterval;
-            public readonly System.Collections.Generic.List<CellData> Cells = new System.Collections.Generic.List<CellData>();
+            public readonly List<CellData> Cells = new List<CellData>();
             public Rect CellBlockRect;
 
             public CellBlock(CellData beforeCellData, float cellInterval) {
