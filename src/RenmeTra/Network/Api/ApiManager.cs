@@ -238,8 +238,8 @@ namespace RenmeTra.Network.Api
                 string requestString = CreateJsonRpcRequestString(jsonRpc2BatchRequest.Apis);
 
                 webRequest = new UnityWebRequest(api.Url, UnityWebRequest.kHttpVerbPOST);
-                var uplpadData = System.Text.Encoding.UTF8.GetBytes(requestString);
-                webRequest.uploadHandler = new UploadHandlerRaw(uplpadData) { contentType = "application/json" };
+                var uploadData = System.Text.Encoding.UTF8.GetBytes(requestString);
+                webRequest.uploadHandler = new UploadHandlerRaw(uploadData) { contentType = "application/json" };
                 webRequest.downloadHandler = new DownloadHandlerBuffer();
             }
             else if (api is IJsonRpc2)
@@ -248,8 +248,8 @@ namespace RenmeTra.Network.Api
                 string requestString = CreateJsonRpcRequestString(jsonRpc2);
 
                 webRequest = new UnityWebRequest(api.Url, UnityWebRequest.kHttpVerbPOST);
-                var uplpadData = System.Text.Encoding.UTF8.GetBytes(requestString);
-                webRequest.uploadHandler = new UploadHandlerRaw(uplpadData) { contentType = "application/json" };
+                var uploadData = System.Text.Encoding.UTF8.GetBytes(requestString);
+                webRequest.uploadHandler = new UploadHandlerRaw(uploadData) { contentType = "application/json" };
                 webRequest.downloadHandler = new DownloadHandlerBuffer();
             }
             else
