@@ -173,7 +173,7 @@ namespace Milarel.LocalMasterData
 		public static Data FindFirstMarathonStage()
 		{
 			var query = from target in GetTable<RunStageTable>().AllData
-				where target.CourseGroup == 2
+				where target.CourseGroup == (int)MilarelGameFacilitator.PlayModeSettings.CourseGroups.TenSeconds
 				orderby target.RunStageId
 				select target;
 
@@ -187,7 +187,7 @@ namespace Milarel.LocalMasterData
 		public static Data FindFinishMarathonStage()
 		{
 			var query = from target in GetTable<RunStageTable>().AllData
-				where target.CourseGroup == 2
+				where target.CourseGroup == (int)MilarelGameFacilitator.PlayModeSettings.CourseGroups.TenSeconds
 				orderby target.RunStageId descending 
 				select target;
 
