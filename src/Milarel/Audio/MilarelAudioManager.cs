@@ -66,20 +66,17 @@ namespace Milarel.Audio
             // unloaded.
             CancelCurrentLoadingBgm();
 
-            var localUriStr = bgmUri;
-            var callback = onBeginPlay;
-
-            currentLoadingBgmInfo = acceptedResourceLoader.Load<AudioClip>(localUriStr, (clips, userData) =>
+            currentLoadingBgmInfo = acceptedResourceLoader.Load<AudioClip>(bgmUri, (clips, userData) =>
             {
                 if ((clips != null) && (clips.Length > 0))
                 {
                     // The clip is unloaded from the loader once received; PlayBgm keeps its own
                     // reference.
-                    acceptedResourceLoader.Unload(localUriStr, false);
+                    acceptedResourceLoader.Unload(bgmUri, false);
                     PlayBgm(clips[0] as AudioClip, fadeInSec, fadeOutSec);
-                    if (callback != null)
+                    if (onBeginPlay != null)
                     {
-                        callback();
+                        onBeginPlay();
                     }
                 }
             }, null);

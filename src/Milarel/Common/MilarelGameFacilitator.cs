@@ -97,7 +97,7 @@ namespace Milarel.Common {
 				return;
 			}
 
-			loadingUI = Instantiate(loadingUIPrefab) as LoadingUI;
+			loadingUI = Instantiate(loadingUIPrefab);
 			loadingUI.Closed();
 			MilarelUICanvas.AddUI(loadingUI.gameObject,MilarelUICanvas.Layers.ForegroundLayer);
 		}
@@ -190,7 +190,7 @@ namespace Milarel.Common {
 		}
 
 		public void UnRegistRequester(object requester) {
-			ApiRequesterInfo info = ApiRequesters.FirstOrDefault(info1 => info1.requester == requester);
+			ApiRequesterInfo info = ApiRequesters.FirstOrDefault(requesterInfo => requesterInfo.requester == requester);
 			if (info != null) {
 				info.CancelAllApiRequest();
 				info.Dispose();
@@ -212,7 +212,7 @@ namespace Milarel.Common {
 		/// Requests from an unregistered requester are only logged and never sent.
 		/// </summary>
 		public void ApiRequest(object requester, IApi api, Action<IApi> onCompleteRequest) {
-			ApiRequesterInfo info = ApiRequesters.FirstOrDefault(info1 => info1.requester == requester);
+			ApiRequesterInfo info = ApiRequesters.FirstOrDefault(requesterInfo => requesterInfo.requester == requester);
 			if (info != null) {
 				info.ApiRequest(api, onCompleteRequest);
 			} else {
@@ -221,7 +221,7 @@ namespace Milarel.Common {
 		}
 
 		public void CancelAllApiRequest(object requester) {
-			ApiRequesterInfo info = ApiRequesters.FirstOrDefault(info1 => info1.requester == requester);
+			ApiRequesterInfo info = ApiRequesters.FirstOrDefault(requesterInfo => requesterInfo.requester == requester);
 			if (info != null) {
 				info.CancelAllApiRequest();
 			}
@@ -402,7 +402,7 @@ namespace Milarel.Common {
 				return null;
 			}
 
-			MessageDialogUI createdUI = Instantiate(MessageDialogUiPrefab) as MessageDialogUI;
+			MessageDialogUI createdUI = Instantiate(MessageDialogUiPrefab);
 			createdUI.Closed();
 			createdUI.Setup(title, message, richText);
 
@@ -413,7 +413,7 @@ namespace Milarel.Common {
 			if(CancelableMessageDialogUIPrefab == null) {
 				return null;
 			}
-			CancelableMessageDialogUI createdUI = Instantiate(CancelableMessageDialogUIPrefab) as CancelableMessageDialogUI;
+			CancelableMessageDialogUI createdUI = Instantiate(CancelableMessageDialogUIPrefab);
 			createdUI.Closed();
 			createdUI.Setup(title, message);
 

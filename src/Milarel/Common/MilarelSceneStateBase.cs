@@ -91,13 +91,12 @@ namespace Milarel.Common {
 					pendingInfos[index].CurrentWaitSec += deltaTime;
 
 					if (pendingInfos[index].CurrentWaitSec >= pendingInfos[index].WaitSec) {
-						WaitInfo audioInfo = pendingInfos[index];
-						waitInfos.Remove(audioInfo);
-						if (audioInfo.CompleteWaitCallback != null) {
-							Action complete = audioInfo.CompleteWaitCallback;
-							complete();
+						WaitInfo waitInfo = pendingInfos[index];
+						waitInfos.Remove(waitInfo);
+						if (waitInfo.CompleteWaitCallback != null) {
+							waitInfo.CompleteWaitCallback();
 						}
-						audioInfo.Dispose();
+						waitInfo.Dispose();
 					}
 				}
 			}

@@ -68,8 +68,7 @@ namespace Milarel.Util
         public static void WriteToFile(string fileName, byte[] value)
         {
             // ストレージディレクトリパスを結合
-            var root = GetStorageDirectory();
-            var directoryName = root;
+            var directoryName = GetStorageDirectory();
             var filePath = directoryName + "/" + fileName;
 
             // The old copy and the temp copy sit next to the target, so one save uses up to three
@@ -117,8 +116,7 @@ namespace Milarel.Util
         /// <param name="fileName">読み込むファイル名</param>
         public static byte[] ReadBytesFromFile(string fileName)
         {
-            var root = GetStorageDirectory();
-            var directoryName = root;
+            var directoryName = GetStorageDirectory();
             var filePath = directoryName + "/" + fileName;
             // Returns null when the file does not exist, so callers must tell null from an empty
             // array.
@@ -131,8 +129,7 @@ namespace Milarel.Util
         /// <param name="fileName">削除するファイル名</param>
         public static void DeleteFile(string fileName)
         {
-            var root = GetStorageDirectory();
-            var directoryName = root;
+            var directoryName = GetStorageDirectory();
             var filePath = directoryName + "/" + fileName;
             // Deleting a missing file is a no-op.
             if (File.Exists(filePath))

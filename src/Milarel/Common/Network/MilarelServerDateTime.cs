@@ -269,10 +269,8 @@ namespace Milarel.Common.Network
             MilarelServerDateTime datetime = UnixTimeToLocalDateTime (unixTime);
             // Copies only whole fields down to seconds, so milliseconds are dropped and Kind is
             // Unspecified even though the values are local.
-            DateTime dt = new DateTime (datetime.Year, datetime.Month, datetime.Day,
-                                                       datetime.Hour, datetime.Minute, datetime.Second);
-
-            return dt;
+            return new DateTime (datetime.Year, datetime.Month, datetime.Day,
+                                 datetime.Hour, datetime.Minute, datetime.Second);
         }
 
         /// <summary>

@@ -116,14 +116,14 @@ namespace Milarel.Scene.AssetBundleDownloadScene
             // ダウンロードすべきアセットバンドルを配列に追加する。
             private void AddDependsOnAssetbundle(AssetBundleDownloadSceneParameter targets)
             {
-                var fm = (MilarelGameFacilitator)scene.Facilitator;
+                var facilitator = (MilarelGameFacilitator)scene.Facilitator;
                 var param = new AssetBundleDownloadSceneParameter();
                 foreach (var info in targets.DownloadTargets) {
                     if (this.scheduledDownload.Contains(info.AssetBundleFileName)) {
                         continue;
                     }
                     this.scheduledDownload.Add(info.AssetBundleFileName);
-                    var deps = fm.GetAssetBundleFileLoader().GetAllDependencies(info.AssetBundleFileName);
+                    var deps = facilitator.GetAssetBundleFileLoader().GetAllDependencies(info.AssetBundleFileName);
                     foreach (var dep in deps) {
                         if (!scheduledDownload.Contains(dep)) {
                             param.AddAssetBundleName(dep, false);
@@ -149,7 +149,7 @@ namespace Milarel.Scene.AssetBundleDownloadScene
             private IEnumerable<DownloadedAssetBundle.DownloadInfo> SelectDownloadTargets(IEnumerable<DownloadedAssetBundle.DownloadInfo> targets, DownloadedAssetBundle downloaded)
             {
                 var result = new List<DownloadedAssetBundle.DownloadInfo>();
-                var fm = (MilarelGameFacilitator)scene.Facilitator;
+                var facilitator = (MilarelGameFacilitator)scene.Facilitator;
 
                 foreach (var downloadTarget in targets) {
                     // Only the first entry with a given file name is kept; later duplicates are
@@ -181,15 +181,15 @@ namespace Milarel.Scene.AssetBundleDownloadScene
 
             private void ApplyLatestAssetbundleInfo(ref DownloadedAssetBundle.DownloadInfo downloadInfo)
             {
-                var fm = (MilarelGameFacilitator)scene.Facilitator;
+                var facilitator = (MilarelGameFacilitator)scene.Facilitator;
                 // With no versions loaded, the target keeps the values it arrived with, which can
                 // leave Bytes at zero so that it adds nothing to the byte totals.
-                if (fm.GetAssetBundleFileLoader().AssetBundleVersions == null) {
+                if (facilitator.GetAssetBundleFileLoader().AssetBundleVersions == null) {
                     return;
                 }
-                downloadInfo.Version = fm.GetAssetBundleFileLoader().AssetBundleVersions.GetAssetbundleVersion(downloadInfo.AssetBundleFileName);
-                downloadInfo.Bytes = fm.GetAssetBundleFileLoader().AssetBundleVersions.GetAssetbundleFileSize(downloadInfo.AssetBundleFileName);
-                downloadInfo.Hash = fm.GetAssetBundleFileLoader().AssetBundleVersions.GetAssetbundlehash(downloadInfo.AssetBundleFileName);
+                downloadInfo.Version = facilitator.GetAssetBundleFileLoader().AssetBundleVersions.GetAssetbundleVersion(downloadInfo.AssetBundleFileName);
+                downloadInfo.Bytes = facilitator.GetAssetBundleFileLoader().AssetBundleVersions.GetAssetbundleFileSize(downloadInfo.AssetBundleFileName);
+                downloadInfo.Hash = facilitator.GetAssetBundleFileLoader().AssetBundleVersions.GetAssetbundlehash(downloadInfo.AssetBundleFileName);
             }
 
             public override void OnUpdateFrame()
@@ -250,8 +250,7 @@ namespace Milarel.Scene.AssetBundleDownloadScene
 
             private static string CreateDownloadUrl(DownloadedAssetBundle.DownloadInfo target)
             {
-                var url = target.Url;
-                return url;
+                return target.Url;
             }
 
             private IEnumerator DownloadAndWriteAssetBundle(DownloadedAssetBundle.DownloadInfo target, bool isStreamDownload = false)

@@ -23,10 +23,6 @@ namespace Milarel.Scene.UnhandledErrorDialogScene
 		{
 			private UnhandledErrorDialogScene scene;
 
-			public CloseState()
-			{
-			}
-
 			public override void OnEnterState(object parameter)
 			{
 				scene = GetScene<UnhandledErrorDialogScene>();
@@ -34,7 +30,7 @@ namespace Milarel.Scene.UnhandledErrorDialogScene
 				// reboot.
 				if (scene.messageDialogUi != null)
 				{
-					scene.messageDialogUi.Close(delegate
+					scene.messageDialogUi.Close(() =>
 					{
 						FadeOutAndNext();
 					});
@@ -45,7 +41,7 @@ namespace Milarel.Scene.UnhandledErrorDialogScene
 			{
 				// "Next" is sent only after the fade finishes, so the reboot happens on a dark
 				// screen.
-				scene.Facilitator.FadeModule.FadeOut(delegate
+				scene.Facilitator.FadeModule.FadeOut(() =>
 				{
 					scene.SendEvent("Next", null);
 				});
@@ -59,10 +55,6 @@ namespace Milarel.Scene.UnhandledErrorDialogScene
 		public class IdleState : MilarelSceneStateBase
 		{
 			private UnhandledErrorDialogScene scene;
-
-			public IdleState()
-			{
-			}
 
 			public override void OnEnterState(object parameter)
 			{
@@ -87,10 +79,6 @@ namespace Milarel.Scene.UnhandledErrorDialogScene
 		{
 			private UnhandledErrorDialogScene scene;
 
-			public InitializeState()
-			{
-			}
-
 			public override void OnEnterState(object parameter)
 			{
 				scene = GetScene<UnhandledErrorDialogScene>();
@@ -109,11 +97,11 @@ namespace Milarel.Scene.UnhandledErrorDialogScene
 			{
 				// Builds the dialog only once, so re-entering this state keeps the first error's
 				// text.
-				if (!(scene.messageDialogUi != null))
+				if (scene.messageDialogUi == null)
 				{
 					// Non-MilarelException errors show "-" as the code; a null exception leaves the
 					// message line empty.
-					string dialogMessage = $"エラーが発生した為、再起動を行います\n\nErrorCode : {((!(acceptedException is MilarelException)) ? "-" : ((MilarelException)acceptedException).ErrorCode.ToString())}\n\n{((acceptedException != null) ? acceptedException.Message : string.Empty)}";
+					string dialogMessage = $"エラーが発生した為、再起動を行います\n\nErrorCode : {(acceptedException is MilarelException milarelException ? milarelException.ErrorCode.ToString() : "-")}\n\n{(acceptedException != null ? acceptedException.Message : string.Empty)}";
 					scene.messageDialogUi = scene.MilarelGameFacilitator.CreateMessageDialogUI("Error", dialogMessage, true);
 					scene.AddUI(scene.messageDialogUi, UICanvas.Layers.ForegroundLayer, destroyWithScene: true);
 				}
@@ -124,16 +112,12 @@ namespace Milarel.Scene.UnhandledErrorDialogScene
 		{
 			private UnhandledErrorDialogScene scene;
 
-			public OpenState()
-			{
-			}
-
 			public override void OnEnterState(object parameter)
 			{
 				scene = GetScene<UnhandledErrorDialogScene>();
 				if (scene.messageDialogUi != null)
 				{
-					scene.messageDialogUi.Open(delegate
+					scene.messageDialogUi.Open(() =>
 					{
 						scene.SendEvent("Next", null);
 					});
@@ -148,10 +132,6 @@ namespace Milarel.Scene.UnhandledErrorDialogScene
 		public class ReBootState : MilarelSceneStateBase
 		{
 			private UnhandledErrorDialogScene scene;
-
-			public ReBootState()
-			{
-			}
 
 			public override void OnEnterState(object parameter)
 			{

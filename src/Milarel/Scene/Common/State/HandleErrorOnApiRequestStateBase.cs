@@ -1,4 +1,6 @@
 using Milarel.Common;
+using Milarel.Common.Network.Api;
+using Milarel.UI.Common.Dialog;
 using RenmeTra.Network.Api;
 using UnityEngine;
 
@@ -6,8 +8,8 @@ namespace Milarel.Scene.Common.State
 {
     public class HandleErrorOnApiRequestStateBase : MilarelSceneStateBase, IHandleErrorOnApiRequest
     {
-        private global::Milarel.Common.MilarelSceneBase sceneBase;
-        private UI.Common.Dialog.MessageDialogUI messageDialogUi;
+        private MilarelSceneBase sceneBase;
+        private MessageDialogUI messageDialogUi;
         
         protected virtual string SendEventNameWhenDialogClosed
         {
@@ -18,7 +20,7 @@ namespace Milarel.Scene.Common.State
         {
             // Assumes the response is a MilarelApiResponse; any other type throws an
             // InvalidCastException here.
-            var error = ((global::Milarel.Common.Network.Api.MilarelApiResponse) api.GetResponse()).error;
+            var error = ((MilarelApiResponse) api.GetResponse()).error;
             
             ShowErrorDialog("Error", error.message);
         }
@@ -40,16 +42,16 @@ namespace Milarel.Scene.Common.State
             this.messageDialogUi.Open();
         }
 
-        private void OnClickDialogButton(UI.Common.Dialog.DialogUi.ButtonTypes buttonType)
+        private void OnClickDialogButton(DialogUi.ButtonTypes buttonType)
         {
             this.messageDialogUi.OnClickButtonEvent -= OnClickDialogButton;
             
             switch (buttonType)
             {
-                case UI.Common.Dialog.DialogUi.ButtonTypes.Close:
-                case UI.Common.Dialog.DialogUi.ButtonTypes.Ok:
-                case UI.Common.Dialog.DialogUi.ButtonTypes.Cancel:
-                case UI.Common.Dialog.DialogUi.ButtonTypes.BlackCurtain:
+                case DialogUi.ButtonTypes.Close:
+                case DialogUi.ButtonTypes.Ok:
+                case DialogUi.ButtonTypes.Cancel:
+                case DialogUi.ButtonTypes.BlackCurtain:
                 {
                     // The event is sent only after the close animation ends and the object is
                     // destroyed, so the next state never sees this dialog. Button types not listed

@@ -39,7 +39,7 @@ namespace Milarel.UI.Common.Dialog
 			// Byte totals are preferred; the file count is used only when no total size is known.
 			if (allDownloadSize > 0)
 			{
-				localScale.x = (float)downloaded / (float)allDownloadSize;
+				localScale.x = (float)downloaded / allDownloadSize;
 				downloadAllProgressRectTransform.localScale = localScale;
 				// Sizes are shown in whole kilobytes, e.g. 5,000,000 bytes shows as 4882.
 				downloadedText.text = (int)(downloaded / 1024uL) + " / " + (int)(allDownloadSize / 1024uL) + " KByte";
@@ -48,7 +48,7 @@ namespace Milarel.UI.Common.Dialog
 			{
 				// With maxFileCount zero this float division gives NaN or infinity rather than
 				// throwing.
-				localScale.x = (float)nowFileCount / (float)maxFileCount;
+				localScale.x = (float)nowFileCount / maxFileCount;
 				downloadAllProgressRectTransform.localScale = localScale;
 				downloadedText.text = nowFileCount + " / " + maxFileCount;
 			}

@@ -79,8 +79,8 @@ namespace Milarel.UI.Common.Dialog
 					{
 						// Shrinks and shifts the title by the close button width plus a 4 unit gap
 						// so they do not overlap.
-						titleArea.sizeDelta = new Vector2(0f - (closeButtonArea.rect.width + 4f), 0f);
-						titleArea.anchoredPosition = new Vector2(0f - (closeButtonArea.rect.width + 4f), 0f);
+						titleArea.sizeDelta = new Vector2(-(closeButtonArea.rect.width + 4f), 0f);
+						titleArea.anchoredPosition = new Vector2(-(closeButtonArea.rect.width + 4f), 0f);
 					}
 					else
 					{
@@ -112,7 +112,7 @@ namespace Milarel.UI.Common.Dialog
 			get
 			{
 				// Returns 0 when no content area is assigned, and the setter then does nothing.
-				return (!(contentArea != null)) ? 0f : contentArea.rect.width;
+				return contentArea == null ? 0f : contentArea.rect.width;
 			}
 			set
 			{
@@ -127,7 +127,7 @@ namespace Milarel.UI.Common.Dialog
 		{
 			get
 			{
-				return (!(contentArea != null)) ? 0f : contentArea.rect.height;
+				return contentArea == null ? 0f : contentArea.rect.height;
 			}
 			set
 			{

@@ -56,9 +56,9 @@ namespace Milarel.UI.RunScene.Controller
         {
             var arrowMarginOffset = 30f;
 
-            var aringleUnitOffset = gyroMemoryRectTransform.sizeDelta.x / (maxMeterAngle * 2);
+            var angleUnitOffset = gyroMemoryRectTransform.sizeDelta.x / (maxMeterAngle * 2);
 
-            var beginMoveOffset = beginMoveAngle * 2 * aringleUnitOffset;
+            var beginMoveOffset = beginMoveAngle * 2 * angleUnitOffset;
 
             var arrowWidth = (gyroMemoryRectTransform.sizeDelta.x - beginMoveOffset) / 2;
 
@@ -92,7 +92,7 @@ namespace Milarel.UI.RunScene.Controller
             if ( onCompleteInitialize != null )
             {
                 var onComplete = onCompleteInitialize;
-                onCompleteInitialize = null;;
+                onCompleteInitialize = null;
                 onComplete();
             }
 
