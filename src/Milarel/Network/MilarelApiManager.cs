@@ -49,11 +49,11 @@ namespace Milarel.Network
 		/// </summary>
 		protected override UnityWebRequest CreateWebRequest(IApi api)
 		{
-			var requrst = base.CreateWebRequest(api);
+			var request = base.CreateWebRequest(api);
 			if(string.IsNullOrEmpty(SessionId) == false){
-				requrst.SetRequestHeader(sessionKey, SessionId);
+				request.SetRequestHeader(sessionKey, SessionId);
 			}
-			return requrst;
+			return request;
 		}
 
 		/// <summary>

@@ -29,16 +29,15 @@ namespace Milarel.Util
 
                 // Rounds down to one decimal so the text never shows more than the value;
                 // 1,999,999 gives 1.9m, not 2.0m.
-                var valueText = ToRoundDown(((float)value / unit), 1);
+                var roundedValue = ToRoundDown(((float)value / unit), 1);
                 // Float precision can push the quotient to 1000 just under the next unit, so it is
                 // capped at 999.9.
-                if (valueText >= 1000)
+                if (roundedValue >= 1000)
                 {
-                    valueText = 999.9f;
+                    roundedValue = 999.9f;
                 }
 
-                var result = string.Format("{0:0.0}", valueText) + suffix;
-                return result;
+                return string.Format("{0:0.0}", roundedValue) + suffix;
             }
 
             return value.ToString();
@@ -61,18 +60,17 @@ namespace Milarel.Util
                     continue;
                 }
 
-                var valueText = ToRoundDown(((float)value / unit), 1);
-                if (valueText >= 1000)
+                var roundedValue = ToRoundDown(((float)value / unit), 1);
+                if (roundedValue >= 1000)
                 {
-                    valueText = 999.9f;
+                    roundedValue = 999.9f;
                 }
 
                 // Invariant culture keeps the dot as the separator, so the split always yields two
                 // parts.
-                var valueStringSplited = string.Format(CultureInfo.InvariantCulture, "{0:0.0}", valueText).Split('.');
+                var valueStringSplited = string.Format(CultureInfo.InvariantCulture, "{0:0.0}", roundedValue).Split('.');
                 // The integer part is padded to three columns; 5,300 gives "  5.3k".
-                var result = valueStringSplited[0].PadLeft(3) + "." + valueStringSplited[1] + suffix;
-                return result;
+                return valueStringSplited[0].PadLeft(3) + "." + valueStringSplited[1] + suffix;
             }
 
             return value.ToString() + "* ";

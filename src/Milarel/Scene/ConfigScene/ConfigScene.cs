@@ -39,18 +39,18 @@ namespace Milarel.Scene.ConfigScene
         
         private float GetConfigBgmVolume()
         {
-            var seVolume = configUi.BgmVolumeValue / 100f;
+            var bgmVolume = configUi.BgmVolumeValue / 100f;
 
-            if (seVolume < 0f)
+            if (bgmVolume < 0f)
             {
-                seVolume = 0f;
+                bgmVolume = 0f;
             }
-            else if (seVolume > 1f)
+            else if (bgmVolume > 1f)
             {
-                seVolume = 1f;
+                bgmVolume = 1f;
             }
             
-            return seVolume;
+            return bgmVolume;
         }
 
         private void SaveConfig()

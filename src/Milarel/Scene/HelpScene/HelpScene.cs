@@ -115,8 +115,8 @@ namespace Milarel.Scene.HelpScene
                 this.scene = GetScene<HelpScene>();
                 // The sprite is loaded by resource name from the Resources folder; a missing name
                 // gives null and is passed on as is.
-                var texture = Resources.Load<Sprite>(this.scene.helpDatas[this.scene.currentHelpIndex].ResourceName);
-                this.scene.helpDialogUi.AcceptData(this.scene.helpDatas, this.scene.currentHelpIndex, texture);
+                var sprite = Resources.Load<Sprite>(this.scene.helpDatas[this.scene.currentHelpIndex].ResourceName);
+                this.scene.helpDialogUi.AcceptData(this.scene.helpDatas, this.scene.currentHelpIndex, sprite);
                 
                 this.scene.SendEvent("Next");
             }

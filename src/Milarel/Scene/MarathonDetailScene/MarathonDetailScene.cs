@@ -47,13 +47,13 @@ namespace Milarel.Scene.MarathonDetailScene
 				scene.MilarelGameFacilitator.FadeModule.FadeIn();
 			}
 
-			void OnClickButton(MarathonDetailUi.ButtonTypes bubttonType)
+			void OnClickButton(MarathonDetailUi.ButtonTypes buttonType)
 			{
 				// Unsubscribing first means a second click before the fade finishes cannot start
 				// another scene transition or play a second sound effect.
 				ClearEvents();
 
-				switch (bubttonType)
+				switch (buttonType)
 				{
 					case MarathonDetailUi.ButtonTypes.Back:
 						scene.MilarelGameFacilitator.GetAudioManager().PlaySe(scene.MilarelGameFacilitator.sounds.Cancel, false);

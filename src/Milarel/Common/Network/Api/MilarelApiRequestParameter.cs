@@ -27,15 +27,15 @@ namespace Milarel.Common.Network.Api {
 		/// The fields here are merged into the base parameters by CombineParameters.
 		/// </summary>
 		public override Dictionary<string, object> GetRequestParameter() {
-			Dictionary<string, object> dictionary = base.GetRequestParameter();
-			Dictionary<string, object> obj = new Dictionary<string, object>{
+			Dictionary<string, object> parentParameters = base.GetRequestParameter();
+			Dictionary<string, object> additionalParameters = new Dictionary<string, object>{
 				{"requestInstanceToken",requestInstanceToken},
 				{"appVersion",appVersion},
 				{"accessToken",accessToken},
 				{"resourceVersion",resourceVersion},
 				{"channelId",channelId},
 			};
-			return CombineParameters(dictionary, obj);
+			return CombineParameters(parentParameters, additionalParameters);
 		}
 	}
 }

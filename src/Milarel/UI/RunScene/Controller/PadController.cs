@@ -112,7 +112,7 @@ namespace Milarel.UI.RunScene.Controller
 			}
 		}
 
-		private Vector2 ScreenPositionToScreenResorutuinPosition(Vector2 screenPosition)
+		private Vector2 ScreenPositionToScreenResolutionPosition(Vector2 screenPosition)
 		{
 			return new Vector2(screenPosition.x * screenPositionRate.x, screenPosition.y * screenPositionRate.y);
 		}
@@ -127,8 +127,8 @@ namespace Milarel.UI.RunScene.Controller
 			nowMoving = true;
 			beginPointerId = eventData.pointerId;
 
-			beginMovePosition = ScreenPositionToScreenResorutuinPosition(eventData.position);
-			currentMovePosition = ScreenPositionToScreenResorutuinPosition(eventData.position);
+			beginMovePosition = ScreenPositionToScreenResolutionPosition(eventData.position);
+			currentMovePosition = ScreenPositionToScreenResolutionPosition(eventData.position);
 
 			ShowMoveController(currentMovePosition);
 			AdjustMovePointerPosition(currentMovePosition, beginMovePosition);
@@ -157,7 +157,7 @@ namespace Milarel.UI.RunScene.Controller
 				return;
 			}
 
-			currentMovePosition = ScreenPositionToScreenResorutuinPosition(eventData.position);
+			currentMovePosition = ScreenPositionToScreenResolutionPosition(eventData.position);
 			AdjustMovePointerPosition(currentMovePosition, beginMovePosition);
 		}
 

@@ -48,9 +48,9 @@ namespace Milarel.UI.RunScene.Controller
 			// "n2" with the invariant culture always gives a '.' separator and two decimals, so
 			// index 1 exists; 12.3 becomes "12" + "." and "30". Values of 1000 or more also get
 			// ',' group separators in the whole part.
-			var commaIndex = seconds.ToString("n2", CultureInfo.InvariantCulture).Split('.');
-			timeTextSeconds.text = commaIndex[0] + ".";
-			timeTextComma.text = commaIndex[1];
+			var timeParts = seconds.ToString("n2", CultureInfo.InvariantCulture).Split('.');
+			timeTextSeconds.text = timeParts[0] + ".";
+			timeTextComma.text = timeParts[1];
 		}
 
 		override protected void OnDestroyUI()
