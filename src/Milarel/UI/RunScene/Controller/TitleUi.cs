@@ -81,7 +81,7 @@ namespace Milarel.UI.RunScene.Controller
         /// </summary>
         protected override void OnAwakeUI()
         {
-            this.titleButton.onClick.AddListener(delegate
+            this.titleButton.onClick.AddListener(() =>
             {
                 // The null check lets clicks arrive before any subscriber without throwing.
                 if (this.OnClickStartEvent != null)
@@ -89,14 +89,14 @@ namespace Milarel.UI.RunScene.Controller
                     this.OnClickStartEvent(ButtonTypes.Pt1);
                 }
             });
-            this.titleButton2.onClick.AddListener(delegate
+            this.titleButton2.onClick.AddListener(() =>
             {
                 if (this.OnClickStartEvent != null)
                 {
                     this.OnClickStartEvent(ButtonTypes.Pt2);
                 }
             });
-            this.titleButton3.onClick.AddListener(delegate
+            this.titleButton3.onClick.AddListener(() =>
             {
                 if (this.OnClickStartEvent != null)
                 {
@@ -104,21 +104,21 @@ namespace Milarel.UI.RunScene.Controller
                 }
             });
             
-            this.trialButton.onClick.AddListener(delegate
+            this.trialButton.onClick.AddListener(() =>
             {
                 if (this.OnClickStartEvent != null)
                 {
                     this.OnClickStartEvent(ButtonTypes.TrialButton);
                 }
             });
-            this.trainingButton.onClick.AddListener(delegate
+            this.trainingButton.onClick.AddListener(() =>
             {
                 if (this.OnClickStartEvent != null)
                 {
                     this.OnClickStartEvent(ButtonTypes.TrainingButton);
                 }
             });
-            this.marathonButton.onClick.AddListener(delegate
+            this.marathonButton.onClick.AddListener(() =>
             {
                 if (this.OnClickStartEvent != null)
                 {
@@ -127,7 +127,7 @@ namespace Milarel.UI.RunScene.Controller
             });
             // The lock image does not block this button, so a locked mode still raises its value
             // and the subscriber must check the lock itself.
-            this.oneSecondsRunButton.onClick.AddListener(delegate
+            this.oneSecondsRunButton.onClick.AddListener(() =>
             {
                 if (this.OnClickStartEvent != null)
                 {
@@ -136,7 +136,7 @@ namespace Milarel.UI.RunScene.Controller
             });
             
             
-            this.tenSecondsClockButton.onClick.AddListener(delegate
+            this.tenSecondsClockButton.onClick.AddListener(() =>
             {
                 if (this.OnClickStartEvent != null)
                 {
@@ -144,7 +144,7 @@ namespace Milarel.UI.RunScene.Controller
                 }
             });
 
-            this.debugButton.onClick.AddListener(delegate
+            this.debugButton.onClick.AddListener(() =>
             {
                 if (this.OnClickStartEvent != null)
                 {
@@ -152,14 +152,14 @@ namespace Milarel.UI.RunScene.Controller
                 }
             });
 
-            this.configButton.onClick.AddListener(delegate
+            this.configButton.onClick.AddListener(() =>
             {
                 if (this.OnClickStartEvent != null)
                 {
                     this.OnClickStartEvent(ButtonTypes.ConfigButton);
                 }
             });
-            this.helpButton.onClick.AddListener(delegate
+            this.helpButton.onClick.AddListener(() =>
             {
                 if (this.OnClickStartEvent != null)
                 {
