@@ -499,8 +499,9 @@ namespace RenmeTra.Components.Graphic
                 (spriteHeight - padding.w) / spriteHeight);
             var drawWidth = rect.width * normalizedPadding.z;
             var drawHeight = rect.height * normalizedPadding.w;
-            // The x terms reduce to -pivot.x / pixelsPerUnit and (rect.width * normalizedPadding.z - pivot.x)
-            // / pixelsPerUnit for the left and right edges, the y terms likewise with the height.
+            // The x terms reduce to -pivot.x / pixelsPerUnit and
+            // (rect.width * normalizedPadding.z - pivot.x) / pixelsPerUnit for the left and right
+            // edges, the y terms likewise with the height.
             return new Vector4(-(drawWidth / this.sprite.pixelsPerUnit * (this.sprite.pivot.x / drawWidth)),
                 -(drawHeight / this.sprite.pixelsPerUnit * (this.sprite.pivot.y / drawHeight)),
                 (drawWidth - this.sprite.pivot.x) / this.sprite.pixelsPerUnit,
